@@ -1,8 +1,8 @@
 using Plugin.Automation.SecsGem.Services;
-using SDM.Core.Abstractions;
-using SDM.Plugin.SDK;
-using SDM.SecsGem.Gem.Abstractions;
-using SDM.SecsGem.Gem.Services;
+using BRAVANIA.Core.Abstractions;
+using BRAVANIA.Plugin.SDK;
+using BRAVANIA.SecsGem.Gem.Abstractions;
+using BRAVANIA.SecsGem.Gem.Services;
 using Plugin.Automation.SecsGem.Transport;
 
 namespace Plugin.Automation.SecsGem;
@@ -108,7 +108,7 @@ internal sealed class SecsGemRuntimeParticipant : ISdmRuntimeParticipant
             var sessions = this.sessionManager.GetSessions();
             // Prefers the session marked Primary; if none is, the first session stands in. An
             // empty session list yields null, and the null-conditional check below skips enabling.
-            var primarySession = sessions.FirstOrDefault(item => item.Options.Purpose == SecsGemConnectionPurpose.Primary)
+            var primarySession = sessions.FirstOrDefault(item => item.Options.Purpose == SecsGemConnectionPurpose.Eap)
                                  ?? sessions.FirstOrDefault();
             // Communication is enabled only when the chosen main session is both Enabled and
             // AutoEnable.

@@ -1,12 +1,12 @@
 using Plugin.Automation.SecsGem.Jobs;
-using SDM.Core.Events;
+using BRAVANIA.Core.Events;
 
 namespace Plugin.Automation.SecsGem.Events;
 
 /// <summary>
 /// ControlJob 상태 변경 이벤트.
 /// </summary>
-public sealed class SecsGemControlJobStateChangedEvent : SDMEventBase
+public sealed class SecsGemControlJobStateChangedEvent : BRAVANIAEventBase
 {
     /// <summary>
     /// SecsGemControlJobStateChangedEvent 클래스 생성자.

@@ -1,6 +1,6 @@
 using Plugin.Automation.SecsGem.Jobs;
-using SDM.SecsGem.Gem.Abstractions;
-using SDM.SecsGem.Secs2;
+using BRAVANIA.SecsGem.Gem.Abstractions;
+using BRAVANIA.SecsGem.Secs2;
 
 namespace Plugin.Automation.SecsGem.Jobs;
 
@@ -18,11 +18,11 @@ public sealed class S14ControlJobStreamHandler : ISecsStreamHandler
     private const byte ObjectAckFailed = 1;
 
     private readonly SecsGemJobManager _controlJobManager;
-    private readonly SDM.SecsGem.Gem.Models.SecsGemSessionState? _sessionState;
+    private readonly BRAVANIA.SecsGem.Gem.Models.SecsGemSessionState? _sessionState;
 
     public S14ControlJobStreamHandler(
         SecsGemJobManager controlJobManager,
-        SDM.SecsGem.Gem.Models.SecsGemSessionState? sessionState = null)
+        BRAVANIA.SecsGem.Gem.Models.SecsGemSessionState? sessionState = null)
     {
         _controlJobManager = controlJobManager;
         _sessionState = sessionState;
@@ -50,7 +50,7 @@ public sealed class S14ControlJobStreamHandler : ISecsStreamHandler
     {
         // With no session state, the mode check is skipped and requests are accepted in any
         // control mode.
-        if (_sessionState is not null && _sessionState.ControlMode != SDM.SecsGem.Gem.Models.GemControlMode.OnlineRemote)
+        if (_sessionState is not null && _sessionState.ControlMode != BRAVANIA.SecsGem.Gem.Models.GemControlMode.OnlineRemote)
         {
             // Refused before parsing, so the reply echoes an empty OBJSPEC, not the one the host
             // sent.
@@ -137,7 +137,7 @@ public sealed class S14ControlJobStreamHandler : ISecsStreamHandler
                 case "STARTMETHOD":
                     // Any value other than boolean true leaves the start method at User.
                     startMethod = SecsGemJobSecsItemReader.ReadBoolean(attrData)
-                        ? SecsGemControlJobStartMethod.ImmediateStart
+                        ? SecsGemControlJobStartMethod.Auto
                         : SecsGemControlJobStartMethod.User;
                     break;
             }

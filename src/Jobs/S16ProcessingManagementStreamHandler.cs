@@ -1,7 +1,7 @@
 using Plugin.Automation.SecsGem.Jobs;
-using SDM.SecsGem.Gem.Abstractions;
-using SDM.SecsGem.Gem.Models;
-using SDM.SecsGem.Secs2;
+using BRAVANIA.SecsGem.Gem.Abstractions;
+using BRAVANIA.SecsGem.Gem.Models;
+using BRAVANIA.SecsGem.Secs2;
 
 namespace Plugin.Automation.SecsGem.Jobs;
 

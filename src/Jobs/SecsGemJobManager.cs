@@ -1,6 +1,6 @@
 using Plugin.Automation.SecsGem.Events;
 using Prism.Events;
-using SDM.SecsGem.Gem.Abstractions;
+using BRAVANIA.SecsGem.Gem.Abstractions;
 
 namespace Plugin.Automation.SecsGem.Jobs;
 
@@ -14,7 +14,7 @@ namespace Plugin.Automation.SecsGem.Jobs;
 /// 每个变更状态或列表的方法都在 <c>_sync</c> 上完成突变并随后持久化快照，再退出 <c>lock</c>，
 /// 之后才触发任何事件或 SECS 事件报告，保证订阅者的重入回调看到的是已持久化的状态。
 /// </remarks>
-public sealed class SecsGemJobManager
+public sealed class SecsGemJobManager : ISecsGemProcessJobManager, ISecsGemControlJobManager
 {
     /// <summary>
     /// The store is written on every accepted change while the lock is held, so a slow save blocks

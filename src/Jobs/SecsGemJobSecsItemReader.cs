@@ -1,7 +1,7 @@
 using System.Buffers.Binary;
 using System.Globalization;
 using System.Text;
-using SDM.SecsGem.Secs2;
+using BRAVANIA.SecsGem.Secs2;
 
 namespace Plugin.Automation.SecsGem.Jobs;
 
@@ -25,20 +25,20 @@ internal static class SecsGemJobSecsItemReader
         switch (item.DataType)
         {
             case SecsDataType.Binary:
-            case SecsDataType.Unsigned1:
+            case SecsDataType.U1:
                 // Only the first byte is read; the other bytes of a multi-byte B or U1 item are
                 // ignored.
                 value = span[0];
                 return true;
-            case SecsDataType.Unsigned2:
+            case SecsDataType.U2:
                 // These read the first element in big-endian order and throw if the data is
                 // shorter than the type width, for example a U4 holding 2 bytes.
                 value = BinaryPrimitives.ReadUInt16BigEndian(span);
                 return true;
-            case SecsDataType.Unsigned4:
+            case SecsDataType.U4:
                 value = BinaryPrimitives.ReadUInt32BigEndian(span);
                 return true;
-            case SecsDataType.Integer1:
+            case SecsDataType.I1:
             {
                 var signed = unchecked((sbyte)span[0]);
                 // Negative signed values fail instead of wrapping, so I1 -1 is rejected rather
@@ -48,7 +48,7 @@ internal static class SecsGemJobSecsItemReader
                 value = (uint)signed;
                 return true;
             }
-            case SecsDataType.Integer2:
+            case SecsDataType.I2:
             {
                 var signed = BinaryPrimitives.ReadInt16BigEndian(span);
                 if (signed < 0)
@@ -56,7 +56,7 @@ internal static class SecsGemJobSecsItemReader
                 value = (uint)signed;
                 return true;
             }
-            case SecsDataType.Integer4:
+            case SecsDataType.I4:
             {
                 var signed = BinaryPrimitives.ReadInt32BigEndian(span);
                 if (signed < 0)

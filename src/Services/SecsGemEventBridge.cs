@@ -1,11 +1,11 @@
 using System.Collections.Generic;
 using Plugin.Automation.SecsGem.Events;
 using Prism.Events;
-using SDM.SecsGem.Gem.Abstractions;
-using SDM.SecsGem.Gem.Definitions;
-using SDM.SecsGem.Gem.Events;
-using SDM.SecsGem.Gem.Models;
-using SDM.UI.Foundation.Mvvm;
+using BRAVANIA.SecsGem.Gem.Abstractions;
+using BRAVANIA.SecsGem.Gem.Definitions;
+using BRAVANIA.SecsGem.Gem.Events;
+using BRAVANIA.SecsGem.Gem.Models;
+using BRAVANIA.UI.Foundation.Mvvm;
 
 namespace Plugin.Automation.SecsGem.Services;
 
@@ -106,8 +106,8 @@ public sealed class SecsGemEventBridge : IDisposable
         string eventKey = item.State switch
         {
             GemProcessState.Executing => "Started",
-            GemProcessState.Ending => "Completed",
-            GemProcessState.Aborting => "Aborted",
+            GemProcessState.Complete => "Completed",
+            GemProcessState.Aborted => "Aborted",
             _ => item.State.ToString()
         };
         // A state outside the three mapped ones falls back to its enum name, so a mapping for an
@@ -142,10 +142,10 @@ public sealed class SecsGemEventBridge : IDisposable
             case GemProcessState.Executing:
                 _runtimeState.MarkProcessStarted(now);
                 break;
-            case GemProcessState.Ending:
+            case GemProcessState.Complete:
                 _runtimeState.MarkProcessCompleted(now);
                 break;
-            case GemProcessState.Aborting:
+            case GemProcessState.Aborted:
                 _runtimeState.MarkProcessAborted(item.Reason, now);
                 break;
             default:

@@ -270,7 +270,7 @@ public sealed class SecsGemProcessJobExecutionBridge : IDisposable
             // while ExecuteProcessJobCommandAsync is still running; adding it afterwards would let
             // the bridge's own abort reach Semi as an external control.
             _internalAborts.TryAdd(processJobId, 0);
-            var abortResult = await _jobManager.ExecuteProcessJobCommandAsync(processJobId, SecsGemProcessJobTrigger.Abort).ConfigureAwait(false);
+            var abortResult = await _jobManager.ExecuteProcessJobCommandAsync(processJobId, SecsGemProcessJobTrigger.Abort, CancellationToken.None).ConfigureAwait(false);
             if (!abortResult.Accepted)
             {
                 // On rejection no ABORTING event follows, so the marker must be cleared or it
@@ -291,7 +291,7 @@ public sealed class SecsGemProcessJobExecutionBridge : IDisposable
         if (_recoveryPending.ContainsKey(processJobId) ||
             _jobManager.FindProcessJob(processJobId)?.State == SecsGemProcessJobState.ProcessComplete)
             return;
-        var result = await _jobManager.NotifyProcessingCompletedAsync(processJobId).ConfigureAwait(false);
+        var result = await _jobManager.NotifyProcessingCompletedAsync(processJobId, CancellationToken.None).ConfigureAwait(false);
         if (!result.Accepted)
             _logger?.Warn($"PRJob {processJobId} 完成通知被拒绝：{result.ErrorText}");
     }

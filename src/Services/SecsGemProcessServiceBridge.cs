@@ -1,13 +1,13 @@
 using System.Linq;
 using Prism.Events;
-using SDM.Core.Abstractions;
-using SDM.Process.Abstractions;
-using SDM.Process.Events;
-using SDM.Process.Models;
-using SDM.SecsGem.Gem;
-using SDM.SecsGem.Gem.Abstractions;
-using SDM.SecsGem.Gem.Events;
-using SDM.SecsGem.Gem.Models;
+using BRAVANIA.Core.Abstractions;
+using BRAVANIA.Process.Abstractions;
+using BRAVANIA.Process.Events;
+using BRAVANIA.Process.Models;
+using BRAVANIA.SecsGem.Gem;
+using BRAVANIA.SecsGem.Gem.Abstractions;
+using BRAVANIA.SecsGem.Gem.Events;
+using BRAVANIA.SecsGem.Gem.Models;
 
 namespace Plugin.Automation.SecsGem.Services;
 

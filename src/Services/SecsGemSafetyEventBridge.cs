@@ -1,11 +1,11 @@
 using Prism.Events;
-using SDM.Core.Events;
-using SDM.Core.Models;
-using SDM.SecsGem.Gem;
-using SDM.SecsGem.Gem.Abstractions;
-using SDM.SecsGem.Gem.Definitions;
-using SDM.SecsGem.Gem.Events;
-using SDM.Safety.Events;
+using BRAVANIA.Core.Events;
+using BRAVANIA.Core.Models;
+using BRAVANIA.SecsGem.Gem;
+using BRAVANIA.SecsGem.Gem.Abstractions;
+using BRAVANIA.SecsGem.Gem.Definitions;
+using BRAVANIA.SecsGem.Gem.Events;
+using BRAVANIA.Safety.Events;
 using System.Threading.Channels;
 
 namespace Plugin.Automation.SecsGem.Services;

@@ -34,7 +34,7 @@ internal sealed class HsmsConnectionManager : IHsmsConnectionManager, IAsyncDisp
     /// <summary>
     /// Both Connected and Selected count as having an open TCP link.
     /// </summary>
-    public bool IsConnected => State is HsmsConnectionState.Connected or HsmsConnectionState.Selected;
+    public bool IsConnected => State is HsmsConnectionState.TcpConnected or HsmsConnectionState.Selected;
 
     public NetworkStream? Stream { get; private set; }
 

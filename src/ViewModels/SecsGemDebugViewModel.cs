@@ -285,7 +285,7 @@ public sealed class SecsGemDebugViewModel : ObservableObject, IDisposable
 
     public bool IsTcpConnected => _session.State == HsmsConnectionState.TcpConnected;
 
-    public bool IsDisconnected => _session.State == HsmsConnectionState.Disconnected;
+    public bool IsDisconnected => _session.State == HsmsConnectionState.NotConnected;
 
     public string LocalEndpoint => string.IsNullOrWhiteSpace(_session.LocalEndpoint) ? "—" : _session.LocalEndpoint!;
 
@@ -352,7 +352,7 @@ public sealed class SecsGemDebugViewModel : ObservableObject, IDisposable
 
     public bool IsSelectedConnectionConnecting => SelectedConnection?.Session.State is HsmsConnectionState.Connecting or HsmsConnectionState.Disconnecting;
 
-    public bool IsSelectedConnectionDisconnected => SelectedConnection is null || SelectedConnection.Session.State == HsmsConnectionState.Disconnected;
+    public bool IsSelectedConnectionDisconnected => SelectedConnection is null || SelectedConnection.Session.State == HsmsConnectionState.NotConnected;
 
     public string SelectedConnectionStateText => SelectedConnection is null
         ? Loc.T("SecsGem.Debug.NotSelected", "未选择")

@@ -43,7 +43,7 @@ public sealed class SecsGemConnectionOptionViewModel
         Purpose = context.Options.Purpose;
         Session = context.Session;
         Endpoint = $"{context.Options.Host}:{context.Options.Port}";
-        DisplayName = Purpose == SecsGemConnectionPurpose.EapHost
+        DisplayName = Purpose == SecsGemConnectionPurpose.Eap
             ? $"EAP Host / {Endpoint}"
             : CreateRfidDisplayName(ConnectionId, Endpoint);
     }
@@ -92,7 +92,7 @@ public sealed class SecsGemRfidProtocolOptionViewModel
     /// </summary>
     public static IReadOnlyList<SecsGemRfidProtocolOptionViewModel> All { get; } =
     [
-        new(RfidProtocolKind.StandardS14, BRAVANIA.UI.Foundation.Localization.Loc.T("SecsGem.Debug.ProtocolStandardS14", "标准 S14")),
+        new(RfidProtocolKind.Vco, BRAVANIA.UI.Foundation.Localization.Loc.T("SecsGem.Debug.ProtocolStandardS14", "标准 S14")),
         new(RfidProtocolKind.DaodaS18, BRAVANIA.UI.Foundation.Localization.Loc.T("SecsGem.Debug.ProtocolDaodaS18", "道达 S18"))
     ];
 }

@@ -560,7 +560,7 @@ public sealed class SecsGemSettingsViewModel : ObservableObject, IDisposable
             ConnectionId = SecsGemConnectionIds.CreateRfid(nextIndex),
             Enabled = true,
             Purpose = SecsGemConnectionPurpose.Rfid,
-            RfidProtocol = RfidProtocolKind.SemiAiih,
+            RfidProtocol = RfidProtocolKind.Vco,
             IsActive = IsActive,
             Host = Host,
             Port = nextPort,

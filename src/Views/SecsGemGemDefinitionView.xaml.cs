@@ -1,5 +1,5 @@
 using Plugin.Automation.SecsGem.ViewModels;
-using SDM.UI.Foundation;
+using BRAVANIA.UI.Foundation;
 using System.Windows;
 using System.Windows.Controls;
 

@@ -1,4 +1,4 @@
-using SDM.UI.Foundation.Mvvm;
+using BRAVANIA.UI.Foundation.Mvvm;
 
 namespace Plugin.Automation.SecsGem.Views;
 
