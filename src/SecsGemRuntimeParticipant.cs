@@ -2,6 +2,7 @@ using Plugin.Automation.SecsGem.Services;
 using BRAVANIA.Core.Abstractions;
 using BRAVANIA.Plugin.SDK;
 using BRAVANIA.SecsGem.Gem.Abstractions;
+using BRAVANIA.SecsGem.Gem.Definitions;
 using BRAVANIA.SecsGem.Gem.Services;
 using Plugin.Automation.SecsGem.Transport;
 

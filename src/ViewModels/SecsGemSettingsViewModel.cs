@@ -655,7 +655,7 @@ public sealed class SecsGemSettingsViewModel : ObservableObject, IDisposable
             ?? DataVariableDefinitions.FirstOrDefault()
             ?? AlarmDefinitions.FirstOrDefault()
             ?? EventDefinitions.FirstOrDefault()
-            ?? ReportDefinitions.FirstOrDefault();
+            ?? (object?)ReportDefinitions.FirstOrDefault();
         SelectedReportDef = ReportDefinitions.FirstOrDefault();
     }
 
