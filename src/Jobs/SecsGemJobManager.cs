@@ -377,7 +377,10 @@ public sealed class SecsGemJobManager : ISecsGemProcessJobManager, ISecsGemContr
         if (!SecsGemControlJobStateMachine.TryTransition(controlJob.State, trigger, out var next))
             return SecsGemJobResult.Fail(12, $"CtrlJob {controlJob.ControlJobId} 状态 {controlJob.State} 不接受 {trigger}。");
 
+        var previous = controlJob.State;
         controlJob.State = next;
+        var stateChangedEvent = new SecsGemControlJobStateChangedEvent(controlJob.ControlJobId, previous, next);
+        notifications.Add(_ => { _eventBus?.GetEvent<PubSubEvent<SecsGemControlJobStateChangedEvent>>().Publish(stateChangedEvent); return Task.CompletedTask; });
         // CJobStateChange（CEID 5110）事件报告，与 PRJobStateChange（CEID 5100）同样延后发送。
         if (_eventReportPublisher is not null)
         {
