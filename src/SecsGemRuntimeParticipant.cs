@@ -107,7 +107,7 @@ internal sealed class SecsGemRuntimeParticipant : ISdmRuntimeParticipant
             this.safetyEventBridge.Start();
 
             var sessions = this.sessionManager.GetSessions();
-            // Prefers the session marked Primary; if none is, the first session stands in. An
+            // Prefers the EAP session; if there is none, the first session stands in. An
             // empty session list yields null, and the null-conditional check below skips enabling.
             var primarySession = sessions.FirstOrDefault(item => item.Options.Purpose == SecsGemConnectionPurpose.Eap)
                                  ?? sessions.FirstOrDefault();
