@@ -46,13 +46,6 @@ public readonly record struct SecsHeader(
         BinaryPrimitives.WriteUInt32BigEndian(destination[6..], SystemBytes);
     }
 
-    public byte[] ToArray()
-    {
-        var bytes = new byte[Length];
-        WriteTo(bytes);
-        return bytes;
-    }
-
     public static SecsHeader Read(ReadOnlySpan<byte> source)
     {
         if (source.Length < Length)

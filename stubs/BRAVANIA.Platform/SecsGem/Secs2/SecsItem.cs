@@ -19,9 +19,6 @@ public sealed class SecsItem
     public IReadOnlyList<SecsItem> Items { get; }
     public ReadOnlyMemory<byte> Data { get; }
 
-    /// <summary>Number of list items, or of value elements for a value item.</summary>
-    public int Count => IsList ? Items.Count : Data.Length / ElementSize(DataType);
-
     public static SecsItem List(params SecsItem[] items) => new(SecsDataType.List, items.ToArray(), ReadOnlyMemory<byte>.Empty);
     public static SecsItem List(IEnumerable<SecsItem> items) => new(SecsDataType.List, items.ToArray(), ReadOnlyMemory<byte>.Empty);
 
@@ -81,8 +78,6 @@ public sealed class SecsItem
         }
         return values;
     }
-
-    public override string ToString() => SecsItemText.Format(this);
 
     public static int ElementSize(SecsDataType dataType) => dataType switch
     {

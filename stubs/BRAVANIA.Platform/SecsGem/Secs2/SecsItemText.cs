@@ -1,6 +1,5 @@
 // Stand-in for the SECS/GEM library's text form of SECS-II items; not part of the plug-in.
 using System.Globalization;
-using System.Text;
 
 namespace BRAVANIA.SecsGem.Secs2;
 
@@ -65,16 +64,6 @@ public static class SecsItemText
         };
     }
 
-    /// <summary>The text form of an item, lists indented two spaces a level.</summary>
-    public static string Format(SecsItem? item)
-    {
-        if (item is null)
-            return string.Empty;
-        var builder = new StringBuilder();
-        Format(builder, item, 0);
-        return builder.ToString().TrimEnd('\n');
-    }
-
     private static SecsItem ParseLine(List<(int Indent, string Text)> lines, ref int index)
     {
         var (indent, text) = lines[index++];
@@ -92,41 +81,6 @@ public static class SecsItemText
             throw new FormatException($"SECS-II text line '{text}' is not TYPE:value.");
         return CreateItem(type, text[(colon + 1)..]);
     }
-
-    private static void Format(StringBuilder builder, SecsItem item, int depth)
-    {
-        builder.Append(' ', depth * 2);
-        if (item.IsList)
-        {
-            builder.Append('L').Append('\n');
-            foreach (var child in item.Items)
-                Format(builder, child, depth + 1);
-            return;
-        }
-
-        builder.Append(TypeName(item.DataType)).Append(':');
-        if (item.DataType == SecsDataType.Ascii)
-            builder.Append(item.GetString());
-        else
-            builder.Append(string.Join(' ', item.GetValues().Select(FormatValue)));
-        builder.Append('\n');
-    }
-
-    private static string TypeName(SecsDataType dataType) => dataType switch
-    {
-        SecsDataType.Ascii => "A",
-        SecsDataType.Binary => "B",
-        SecsDataType.Boolean => "BOOLEAN",
-        _ => dataType.ToString()
-    };
-
-    private static string FormatValue(object value) => value switch
-    {
-        bool flag => flag ? "true" : "false",
-        double number => number.ToString("R", CultureInfo.InvariantCulture),
-        IFormattable formattable => formattable.ToString(null, CultureInfo.InvariantCulture),
-        _ => value.ToString() ?? string.Empty
-    };
 
     private static int Indent(string line)
     {

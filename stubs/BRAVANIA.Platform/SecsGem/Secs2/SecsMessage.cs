@@ -20,15 +20,9 @@ public sealed class SecsMessage
     public uint SystemBytes { get; }
     public SecsItem? Body { get; }
 
-    public SecsHeader Header => SecsHeader.Data(DeviceId, Stream, Function, WaitBit, SystemBytes);
-
     public static SecsMessage Create(ushort deviceId, byte stream, byte function, bool replyExpected, uint systemBytes, SecsItem? body)
         => new(deviceId, stream, function, replyExpected, systemBytes, body);
 
     public static SecsMessage FromFrame(HsmsFrame frame)
         => new(frame.Header.DeviceId, frame.Header.Stream, frame.Header.Function, frame.Header.WaitBit, frame.Header.SystemBytes, frame.Body);
-
-    public HsmsFrame ToFrame() => new(Header, Body);
-
-    public override string ToString() => $"S{Stream}F{Function}{(WaitBit ? " W" : string.Empty)} SystemBytes={SystemBytes}";
 }

@@ -5,19 +5,10 @@ namespace BRAVANIA.SecsGem.Gem.Abstractions;
 
 public interface ISecsGemSettings
 {
-    event Action<uint, string>? EquipmentConstantValueChanged;
-
     SecsGemOptions LoadOptions();
-    void SetSpoolingEnabled(bool enabled);
-    IReadOnlyList<SecsGemConnectionOptions> LoadConnectionOptions();
-    SecsGemConnectionOptions LoadConnectionOptions(string connectionId);
     IReadOnlyList<SecsGemVariableDef> LoadVariableDefinitions();
     IReadOnlyList<SecsGemDataVariableDef> LoadDataVariableDefinitions();
-    IReadOnlyList<SecsGemEquipmentConstantDef> LoadEquipmentConstantDefinitions();
-    IReadOnlyList<SecsGemReportDef> LoadReportDefinitions();
     IReadOnlyList<SecsGemEventDef> LoadEventDefinitions();
     IReadOnlyList<SecsGemAlarmDef> LoadAlarmDefinitions();
-    IReadOnlyList<SecsGemBusinessEventMapping> LoadBusinessEventMappings();
     bool TryUpdateEquipmentConstantCurrentValue(uint ecid, string currentValue);
-    bool TryUpdateVariableValue(uint svid, string value);
 }

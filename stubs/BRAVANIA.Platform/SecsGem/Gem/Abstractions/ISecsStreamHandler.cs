@@ -5,7 +5,6 @@ namespace BRAVANIA.SecsGem.Gem.Abstractions;
 
 public interface ISecsStreamHandler
 {
-    byte Stream { get; }
     bool CanHandle(byte stream, byte function);
     Task<HsmsFrame> HandleAsync(HsmsFrame request, CancellationToken cancellationToken);
 }

@@ -3,4 +3,4 @@ using BRAVANIA.SecsGem.Secs2;
 
 namespace BRAVANIA.SecsGem.Gem.Abstractions;
 
-public sealed record SecsGemSpooledMessage(SecsMessage Message, string Reason, DateTime EnqueuedAt);
+public sealed record SecsGemSpooledMessage(SecsMessage Message);

@@ -6,7 +6,7 @@ namespace BRAVANIA.SecsGem.Gem.Models;
 
 /// <summary>
 /// What the host configured at run time: defined reports, event-report links and the enabled
-/// flags of events and alarms. An event or alarm with no flag set counts as enabled.
+/// flags of events and alarms.
 /// </summary>
 public sealed class SecsGemHostDynamicState
 {
@@ -106,8 +106,6 @@ public sealed class SecsGemHostDynamicState
         lock (_sync) return _eventEnabled.TryGetValue(ceid, out enabled);
     }
 
-    public bool IsEventEnabled(uint ceid) => !TryGetEventEnabled(ceid, out var enabled) || enabled;
-
     /// <summary>S5F3: sets the enabled flag of the given ALIDs.</summary>
     public void SetAlarmEnabled(IEnumerable<uint> alids, bool enabled)
     {
@@ -120,6 +118,4 @@ public sealed class SecsGemHostDynamicState
     {
         lock (_sync) return _alarmEnabled.TryGetValue(alid, out enabled);
     }
-
-    public bool IsAlarmEnabled(uint alid) => !TryGetAlarmEnabled(alid, out var enabled) || enabled;
 }

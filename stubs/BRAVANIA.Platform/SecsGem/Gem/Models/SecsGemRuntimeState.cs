@@ -9,13 +9,11 @@ public sealed class SecsGemRuntimeState
     public GemProcessState ProcessState { get; private set; } = GemProcessState.Idle;
     public string LoadedProcessProgramId { get; private set; } = string.Empty;
     public DateTime? ProcessStartedTime { get; private set; }
-    public DateTime? ProcessCompletedTime { get; private set; }
     public string LastAbortReason { get; private set; } = string.Empty;
 
     public string LoadPortId { get; private set; } = string.Empty;
     public string CarrierId { get; private set; } = string.Empty;
     public string CarrierSlotMap { get; private set; } = string.Empty;
-    public bool CarrierReadSucceeded { get; private set; }
     public string LastCarrierAction { get; private set; } = string.Empty;
     public string CarrierActionState { get; private set; } = string.Empty;
     public DateTime? LastCarrierActionTime { get; private set; }
@@ -25,8 +23,6 @@ public sealed class SecsGemRuntimeState
     public string MaterialId { get; private set; } = string.Empty;
     public string MaterialLocation { get; private set; } = string.Empty;
     public string MaterialState { get; private set; } = string.Empty;
-    public string MaterialCarrierId { get; private set; } = string.Empty;
-    public string MaterialSlotMap { get; private set; } = string.Empty;
     public string LastMaterialTrackingSource { get; private set; } = string.Empty;
     public DateTime? LastMaterialTrackingTime { get; private set; }
 
@@ -46,7 +42,6 @@ public sealed class SecsGemRuntimeState
         {
             ProcessState = GemProcessState.Executing;
             ProcessStartedTime = time;
-            ProcessCompletedTime = null;
             LastAbortReason = string.Empty;
         }
     }
@@ -56,7 +51,6 @@ public sealed class SecsGemRuntimeState
         lock (_sync)
         {
             ProcessState = GemProcessState.Complete;
-            ProcessCompletedTime = time;
         }
     }
 
@@ -65,7 +59,6 @@ public sealed class SecsGemRuntimeState
         lock (_sync)
         {
             ProcessState = GemProcessState.Aborted;
-            ProcessCompletedTime = time;
             LastAbortReason = reason ?? string.Empty;
         }
     }
@@ -78,7 +71,6 @@ public sealed class SecsGemRuntimeState
             LoadPortId = loadPortId ?? string.Empty;
             CarrierId = carrierId ?? string.Empty;
             CarrierSlotMap = slotMap ?? string.Empty;
-            CarrierReadSucceeded = readSucceeded;
             LastCarrierAction = carrierAction ?? string.Empty;
             CarrierActionState = readSucceeded ? "Succeeded" : "Failed";
             LastCarrierActionTime = time;
@@ -92,7 +84,6 @@ public sealed class SecsGemRuntimeState
         lock (_sync)
         {
             LoadPortId = CarrierId = CarrierSlotMap = LastCarrierAction = CarrierActionState = LoadPortState = CarrierState = string.Empty;
-            CarrierReadSucceeded = false;
             LastCarrierActionTime = null;
         }
     }
@@ -104,8 +95,6 @@ public sealed class SecsGemRuntimeState
             MaterialId = materialId ?? string.Empty;
             MaterialLocation = location ?? string.Empty;
             MaterialState = state ?? string.Empty;
-            MaterialCarrierId = carrierId ?? string.Empty;
-            MaterialSlotMap = slotMap ?? string.Empty;
             LastMaterialTrackingSource = trackingSource ?? string.Empty;
             LastMaterialTrackingTime = time;
         }

@@ -9,8 +9,6 @@ public sealed class SecsGemSessionState
     private int _hsmsState = (int)HsmsConnectionState.NotConnected;
     private int _controlMode = (int)GemControlMode.Offline;
 
-    public HsmsConnectionState HsmsState => (HsmsConnectionState)Volatile.Read(ref _hsmsState);
-
     public GemControlMode ControlMode => (GemControlMode)Volatile.Read(ref _controlMode);
 
     public void SetHsmsState(HsmsConnectionState state)

@@ -21,7 +21,7 @@ public sealed class SecsGemSpoolService : ISecsGemSpoolService
             return false;
         lock (_sync)
         {
-            _queue.Add(new SecsGemSpooledMessage(message, reason, DateTime.Now));
+            _queue.Add(new SecsGemSpooledMessage(message));
             if (_queue.Count > maxMessages)
                 _queue.RemoveRange(0, _queue.Count - maxMessages);
             return true;
