@@ -5,7 +5,6 @@ using BRAVANIA.Core.Models;
 using BRAVANIA.Equipment.Events;
 using BRAVANIA.Equipment.Parts;
 using BRAVANIA.Equipment.States;
-using BRAVANIA.Machine.Configuration;
 using BRAVANIA.Process.Abstractions;
 using BRAVANIA.Process.Events;
 using BRAVANIA.Process.Models;
@@ -22,15 +21,11 @@ namespace Plugin.Automation.SecsGem.Tests.Services;
 
 public sealed class BridgeTests : IDisposable
 {
-    private readonly string _folder = Path.Combine(Path.GetTempPath(), "secsgem-bridge-" + Guid.NewGuid().ToString("N"));
+    private SettingsFolder? _folder;
     private readonly EventAggregator _bus = new();
     private readonly Sender _sender = new();
 
-    public void Dispose()
-    {
-        if (Directory.Exists(_folder))
-            Directory.Delete(_folder, true);
-    }
+    public void Dispose() => _folder?.Dispose();
 
     [Fact]
     public async Task EventBridge_ReportsOnlyEnabledMappingsIgnoringCase()
@@ -194,13 +189,7 @@ public sealed class BridgeTests : IDisposable
     }
 
     private SecsGemSettingsService Settings(params SecsGemBusinessEventMapping[] mappings)
-    {
-        var file = new MachineDefinitionFile(Path.Combine(_folder, "machine-definition.json"));
-        var edit = file.BeginEdit();
-        edit.Definition.WriteConfiguration("Automation", new SecsGemOptions { BusinessEventMappings = mappings }, "SecsGem");
-        file.Save(edit);
-        return new SecsGemSettingsService(file, file, new JsonFileStore(), new StoragePathService(Path.Combine(_folder, "state")));
-    }
+        => (_folder = new SettingsFolder(new SecsGemOptions { BusinessEventMappings = mappings })).Service();
 
     private static SecsGemBusinessEventMapping M(string type, string key, uint ceid = 0, uint alid = 0, bool enabled = true)
         => new() { EventType = type, EventKey = key, CeId = ceid, AlarmId = alid, Enabled = enabled };
