@@ -5,11 +5,16 @@ namespace BRAVANIA.UI.Foundation.Mvvm;
 
 public sealed class RelayCommand(Action<object?> execute, Func<object?, bool>? canExecute = null) : ICommand
 {
-    public event EventHandler? CanExecuteChanged;
+    // WPF requeries through CommandManager on its own thread, so a raise from any thread is safe.
+    public event EventHandler? CanExecuteChanged
+    {
+        add => CommandManager.RequerySuggested += value;
+        remove => CommandManager.RequerySuggested -= value;
+    }
 
     public bool CanExecute(object? parameter) => canExecute?.Invoke(parameter) ?? true;
 
     public void Execute(object? parameter) => execute(parameter);
 
-    public void RaiseCanExecuteChanged() => CanExecuteChanged?.Invoke(this, EventArgs.Empty);
+    public void RaiseCanExecuteChanged() => CommandManager.InvalidateRequerySuggested();
 }
