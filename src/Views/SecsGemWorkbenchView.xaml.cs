@@ -1,11 +1,11 @@
-using System.Windows.Controls;
+using BRAVANIA.UI.Foundation;
 
 namespace Plugin.Automation.SecsGem.Views;
 
 /// <summary>
 /// Workbench view: a settings tab and a debug tab over SecsGemWorkbenchViewModel.
 /// </summary>
-public partial class SecsGemWorkbenchView : UserControl
+public partial class SecsGemWorkbenchView : ThemedUserControl
 {
     public SecsGemWorkbenchView()
     {
