@@ -25,6 +25,9 @@ public sealed class SecsGemMessageSender : ISecsGemMessageSender
 
     public Task<SecsMessage?> SendEventReportAsync(uint dataId, uint ceid, uint rptId = 0, string variablesText = "", bool waitBit = false, CancellationToken ct = default)
     {
+        // A CEID the host disabled with S2F37 is not reported; one it never named is.
+        if (_hostState.TryGetEventEnabled(ceid, out var enabled) && !enabled)
+            return Task.FromResult<SecsMessage?>(null);
         // S6F11 L{DATAID, CEID, L{L{RPTID, L{V...}}}}
         var reports = rptId != 0
             ? SecsItem.List(SecsItem.List(SecsItem.U4(rptId), SecsItem.List(SecsItemText.ParseItems(variablesText))))
@@ -33,7 +36,10 @@ public sealed class SecsGemMessageSender : ISecsGemMessageSender
     }
 
     public Task<SecsMessage?> SendAlarmReportAsync(bool set, uint alid, string alarmText, bool waitBit = false, CancellationToken ct = default)
-        => SendPrimaryAsync(5, 1, waitBit, SecsItem.List(SecsItem.Binary(set ? (byte)0x80 : (byte)0), SecsItem.U4(alid), SecsItem.Ascii(alarmText)), ct);
+        // An ALID the host disabled with S5F3 is not reported; one it never named is.
+        => _hostState.TryGetAlarmEnabled(alid, out var enabled) && !enabled
+            ? Task.FromResult<SecsMessage?>(null)
+            : SendPrimaryAsync(5, 1, waitBit, SecsItem.List(SecsItem.Binary(set ? (byte)0x80 : (byte)0), SecsItem.U4(alid), SecsItem.Ascii(alarmText)), ct);
 
     public Task<SecsMessage?> SendTerminalMessageAsync(byte terminalId, string text, bool waitBit = false, CancellationToken ct = default)
         => SendPrimaryAsync(10, 3, waitBit, SecsItem.List(SecsItem.Binary(terminalId), SecsItem.Ascii(text)), ct);
