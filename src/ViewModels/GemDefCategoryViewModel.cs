@@ -20,6 +20,4 @@ public sealed class GemDefCategoryViewModel
     /// Display text only, e.g. "1000-1999"; the ranges themselves are not enforced here.
     /// </summary>
     public string IdRange { get; }
-
-    public override string ToString() => DisplayName;
 }

@@ -1,6 +1,5 @@
 namespace Plugin.Automation.SecsGem.ViewModels;
 
-using System.Globalization;
 using BRAVANIA.SecsGem.Gem.Abstractions;
 
 /// <summary>
@@ -19,11 +18,6 @@ public sealed class SecsGemDebugEntryViewModel
     }
 
     public DateTimeOffset Timestamp { get; }
-
-    /// <summary>
-    /// Local time with milliseconds, fixed pattern so it reads the same under any UI culture.
-    /// </summary>
-    public string TimeText => Timestamp.LocalDateTime.ToString("HH:mm:ss.fff", CultureInfo.InvariantCulture);
 
     public SecsGemDiagnosticLevel Level { get; }
 

@@ -28,8 +28,6 @@ public static class SecsItemCodec
         return item;
     }
 
-    public static SecsItem Decode(byte[] bytes) => Decode((ReadOnlySpan<byte>)bytes);
-
     private static void Write(List<byte> buffer, SecsItem item)
     {
         var length = item.IsList ? item.Items.Count : item.Data.Length;
