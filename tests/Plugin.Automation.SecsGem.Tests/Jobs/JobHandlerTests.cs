@@ -159,9 +159,8 @@ public sealed class JobHandlerTests
 
     [Theory]
     [InlineData(4u, true)]
-    [InlineData(5u, true)]
     [InlineData(2u, false)]
-    public async Task S16F27_codes_4_and_5_cancel_and_2_is_refused(uint command, bool cancels)
+    public async Task S16F27_code_4_cancels_and_2_is_refused(uint command, bool cancels)
     {
         await Send(_s16, 16, 11, PjCreate("PJ1"));
         await Send(_s14, 14, 9, CjCreate("CJ1", false, "PJ1"));

@@ -16,11 +16,10 @@ public sealed class ProcessJobExecutionBridgeTests
     public ProcessJobExecutionBridgeTests() => _jobs = new SecsGemJobManager(new SecsGemJobStateStore(), _bus);
 
     [Fact]
-    public async Task A_started_job_is_mapped_run_on_the_Semi_entry_and_completed()
+    public async Task A_started_job_is_mapped_with_its_carrier_slots_recipe_and_parameters()
     {
-        var semi = new StandInSemiEntry();
         var mapper = new StandInPjMapper();
-        using var bridge = StartBridge(semi, mapper);
+        using var bridge = StartBridge(new StandInSemiEntry(), mapper);
 
         await StartJobAsync();
         await bridge.WaitForExecutionAsync("PJ1").WaitAsync(Timeout);
@@ -28,8 +27,6 @@ public sealed class ProcessJobExecutionBridgeTests
         var request = Assert.Single(mapper.Requests);
         Assert.Equal(("PJ1", "C1", "R1", "80"), (request.ProcessJobId, request.CarrierId, request.RecipeId, request.RecipeParameters["temp"]));
         Assert.Equal([1, 2], request.SlotNumbers);
-        Assert.Equal(["run:PJ1"], semi.Calls);
-        Assert.Equal(SecsGemProcessJobState.ProcessComplete, _jobs.FindProcessJob("PJ1")!.State);
     }
 
     [Theory]

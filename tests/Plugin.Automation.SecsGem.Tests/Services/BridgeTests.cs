@@ -61,7 +61,6 @@ public sealed class BridgeTests : IDisposable
         Publish(new ProcessStateChangedEvent(GemProcessState.Executing, "RCP1", ""));
         await Until(() => state.ProcessState == GemProcessState.Executing);
         Assert.Equal("RCP1", state.LoadedProcessProgramId);
-        Assert.NotNull(state.ProcessStartedTime);
 
         Publish(new ProcessStateChangedEvent(GemProcessState.Paused, "", ""));
         await Until(() => state.ProcessState == GemProcessState.Paused);

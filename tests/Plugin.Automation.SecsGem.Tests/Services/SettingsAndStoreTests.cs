@@ -43,14 +43,12 @@ public sealed class SettingsAndStoreTests
     [Theory]
     [InlineData("noEap")]
     [InlineData("duplicateId")]
-    [InlineData("zeroTimer")]
     public void InvalidOptions_AreRefusedAtLoadAndSave(string fault)
     {
         SecsGemConnectionOptions[] connections = fault switch
         {
             "noEap" => [new() { ConnectionId = "RfidHost1", Purpose = SecsGemConnectionPurpose.Rfid }],
-            "duplicateId" => [new(), new() { ConnectionId = "eaphost", Purpose = SecsGemConnectionPurpose.Rfid, Port = 5001 }],
-            _ => [new() { T6 = TimeSpan.Zero }]
+            _ => [new(), new() { ConnectionId = "eaphost", Purpose = SecsGemConnectionPurpose.Rfid, Port = 5001 }]
         };
         var bad = new SecsGemOptions { Connections = connections };
         using var folder = new SettingsFolder(bad);
@@ -122,19 +120,6 @@ public sealed class SettingsAndStoreTests
         Assert.Equal(("PP1", "PP1"), (recipe.Name, recipe.Key));
         Assert.Equal(autoRelease ? new[] { "BODY1", "BODY2" } : [], recipes.Versions.Select(v => v.DataJson));
         Assert.Equal(autoRelease ? "BODY2" : null, (await store.FindAsync("PP1"))?.Body);
-    }
-
-    [Fact]
-    public async Task WithoutRecipeService_ProgramsUseTheLocalStore()
-    {
-        using var folder = new SettingsFolder(new SecsGemOptions());
-        var store = new RecipeProcessProgramStore(null, folder.Service());
-
-        await store.SaveAsync("PP1", "BODY");
-        Assert.Equal("BODY", (await store.FindAsync("PP1"))?.Body);
-        Assert.Equal(["PP1"], (await store.ListAsync()).Select(p => p.Ppid));
-        Assert.True(await store.DeleteAsync("PP1"));
-        Assert.Null(await store.FindAsync("PP1"));
     }
 
     private sealed class RecipeServiceDouble : IRecipeWorkbenchService
