@@ -1,8 +1,14 @@
 using System.Collections.Concurrent;
 using BRAVANIA.Core.Abstractions;
 using BRAVANIA.EqpSemi.Jobs;
+using BRAVANIA.Equipment.Parts;
+using BRAVANIA.Equipment.States;
 using BRAVANIA.Machine.Configuration;
 using BRAVANIA.Plugin.SDK;
+using BRAVANIA.Process.Abstractions;
+using BRAVANIA.Process.Models;
+using BRAVANIA.Recipe.Abstractions;
+using BRAVANIA.Recipe.Models;
 using BRAVANIA.SecsGem.Gem.Definitions;
 using BRAVANIA.SecsGem.Secs2;
 using Prism.Events;
@@ -11,7 +17,8 @@ namespace Plugin.Automation.SecsGem.Tests;
 
 /// <summary>
 /// Does the platform's part around SecsGemPlugin with the stand-ins: a temp state folder, a machine
-/// definition with one passive EAP connection, initialize + start, hosts that select, stop, restart.
+/// definition with one passive EAP connection, the device tree, process system and recipe service,
+/// initialize + start, hosts that select, stop, restart.
 /// </summary>
 internal sealed class PluginHarness : IAsyncDisposable
 {
@@ -29,6 +36,8 @@ internal sealed class PluginHarness : IAsyncDisposable
     public RecordingLog Log { get; private set; } = null!;
     public ISdmRuntimeParticipant Participant { get; private set; } = null!;
     public IAutomationConnector Connector => Automation.Connectors.Single();
+    public Chambers Chambers { get; } = new();
+    public RecipeServiceDouble Recipes { get; } = new();
 
     public static async Task<PluginHarness> StartAsync(Func<SecsGemOptions, SecsGemOptions>? edit = null, int? port = null)
     {
@@ -67,6 +76,14 @@ internal sealed class PluginHarness : IAsyncDisposable
     }
 
     public void Publish<T>(T payload) => Bus.GetEvent<PubSubEvent<T>>().Publish(payload);
+
+    /// <summary>What select takes from each TEvent the bus carries from now on.</summary>
+    public ConcurrentQueue<T> Record<TEvent, T>(Func<TEvent, T> select)
+    {
+        var seen = new ConcurrentQueue<T>();
+        Bus.GetEvent<PubSubEvent<TEvent>>().Subscribe(e => seen.Enqueue(select(e)));
+        return seen;
+    }
 
     /// <summary>Sends a primary with the wait bit and returns the reply's body.</summary>
     public static async Task<SecsItem> SendAsync(HsmsTestHost host, byte stream, byte function, SecsItem body)
@@ -117,7 +134,7 @@ internal sealed class PluginHarness : IAsyncDisposable
         Log = new RecordingLog();
         var definition = new MachineDefinitionFile(DefinitionPath);
         Participant = new SecsGemPlugin(Bus, definition, definition, new JsonFileStore(), new StoragePathService(Path.Combine(Folder, "state")),
-            Automation, Log, semiEntry: Semi, processJobMappers: [Mapper]).RuntimeParticipant;
+            Automation, Log, Recipes, new DeviceTree(), Semi, [Mapper], Chambers).RuntimeParticipant;
         await Participant.InitializeAsync(CancellationToken.None);
         await Participant.StartAsync(CancellationToken.None);
         _running = true;
@@ -141,6 +158,7 @@ internal sealed class PluginHarness : IAsyncDisposable
             BusinessEventMappings =
             [
                 new SecsGemBusinessEventMapping { EventType = "ProcessStateChanged", EventKey = "Started", CeId = 5000 },
+                new SecsGemBusinessEventMapping { EventType = "EquipmentStateChanged", EventKey = "Init", CeId = 5200 },
                 new SecsGemBusinessEventMapping { EventType = "AlarmTriggered", EventKey = "DOOR_OPEN", AlarmId = 4001 }
             ]
         };
@@ -154,4 +172,52 @@ internal sealed class RecordingLog : ILogService
     public void Info(string message) => Lines.Enqueue("INFO " + message);
     public void Warn(string message) => Lines.Enqueue("WARN " + message);
     public void Error(string message, Exception? exception = null) => Lines.Enqueue("ERROR " + message);
+}
+
+/// <summary>The platform's device part tree: the equipment part and its state machine in one.</summary>
+internal sealed class DeviceTree : IDevicePartTree, IDevicePart, IEquipmentStateMachine
+{
+    public IDevicePart Current => this;
+    public IEquipmentStateMachine StateMachine => this;
+    public EquipmentState CurrentState => EquipmentState.Init;
+}
+
+/// <summary>The platform's process system: each chamber's current execution; while Down it cannot list them.</summary>
+internal sealed class Chambers : IProcessSystem
+{
+    public Dictionary<string, ProcessExecutionContext> Current { get; } = [];
+    public bool Down { get; set; }
+    public IReadOnlyList<string> GetActiveChamberKeys() => Down ? throw new InvalidOperationException("Process system down.") : [.. Current.Keys];
+    public ProcessExecutionContext? GetExecution(string chamberKey) => Current.GetValueOrDefault(chamberKey);
+}
+
+/// <summary>The platform's recipe service: recipes and their versions in memory.</summary>
+internal sealed class RecipeServiceDouble : IRecipeWorkbenchService
+{
+    public List<RecipeEntity> Recipes { get; } = [];
+    public List<RecipeVersion> Versions { get; } = [];
+
+    public Task<RecipeEntity?> FindRecipeByNameOrKeyAsync(string nameOrKey, CancellationToken ct = default)
+        => Task.FromResult(Recipes.FirstOrDefault(r => string.Equals(r.Key, nameOrKey, StringComparison.OrdinalIgnoreCase)));
+    public Task<IReadOnlyList<RecipeEntity>> ListRecipesAsync(string? filter, int pageIndex, int pageSize, CancellationToken ct = default)
+        => Task.FromResult<IReadOnlyList<RecipeEntity>>(Recipes);
+    public Task<RecipeEntity> CreateRecipeAsync(RecipeEntity recipe, CancellationToken ct = default)
+    {
+        recipe.RecipeId = Guid.NewGuid();
+        Recipes.Add(recipe);
+        return Task.FromResult(recipe);
+    }
+    public Task<RecipeVersion> SaveNewVersionAsync(Guid recipeId, string comment, string dataJson, string? setup, Guid profileRef, Guid? processId, string user, CancellationToken ct = default)
+    {
+        var version = new RecipeVersion { DataJson = dataJson, Setup = setup, ProfileRef = profileRef, ProcessId = processId };
+        Versions.Add(version);
+        Recipes.Single(r => r.RecipeId == recipeId).CurrentVersionNo = Versions.Count;
+        return Task.FromResult(version);
+    }
+    public Task<bool> SoftDeleteRecipeAsync(Guid recipeId, string reason, string user, CancellationToken ct = default)
+        => Task.FromResult(Recipes.RemoveAll(r => r.RecipeId == recipeId) > 0);
+    public Task<RecipeVersion?> GetRecipeVersionAsync(Guid recipeId, int versionNo, CancellationToken ct = default)
+        => Task.FromResult(Versions.ElementAtOrDefault(versionNo - 1));
+    public Task<IReadOnlyList<RecipeVersion>> GetRecipeVersionsAsync(Guid recipeId, CancellationToken ct = default)
+        => Task.FromResult<IReadOnlyList<RecipeVersion>>(Versions);
 }

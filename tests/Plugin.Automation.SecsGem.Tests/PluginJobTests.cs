@@ -1,9 +1,11 @@
-using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
 using BRAVANIA.Core.Abstractions;
 using BRAVANIA.Core.Events;
 using BRAVANIA.Core.Models;
+using BRAVANIA.Equipment.Events;
+using BRAVANIA.Process.Events;
+using BRAVANIA.Process.Models;
 using BRAVANIA.SecsGem.Gem.Events;
 using BRAVANIA.SecsGem.Gem.Models;
 using BRAVANIA.SecsGem.Secs2;
@@ -20,35 +22,96 @@ namespace Plugin.Automation.SecsGem.Tests;
 public sealed class PluginJobTests
 {
     [Fact]
-    public async Task Lifecycle_HostSelects_ControlJobRunsItsProcessJobToComplete_StopClosesLink()
+    public async Task Lifecycle_StartListensAndEnablesCommunication_StopSeparatesTheHost()
     {
         await using var h = await StartAsync();
-        var controlJobStates = new ConcurrentQueue<SecsGemControlJobState>();
-        h.Bus.GetEvent<PubSubEvent<SecsGemControlJobStateChangedEvent>>().Subscribe(e => controlJobStates.Enqueue(e.CurrentState));
+        var host = await h.ConnectHostAsync();
+        Assert.Equal(0, Ack((await SendAsync(host, 1, 13, L())).Items[0]));
+        await h.StopAsync();
+        await SeparatedAsync(host);
+    }
+
+    [Fact]
+    public async Task Connector_TellsTheLink_AndItsDisconnectSeparatesTheSelectedSession()
+    {
+        await using var h = await StartAsync();
         Assert.False(h.Connector.IsConnected);
         var host = await h.ConnectHostAsync();
         Assert.True(h.Connector.IsConnected);
-        Assert.Equal(0, Ack((await SendAsync(host, 1, 13, L())).Items[0]));
-
-        Assert.True(Bool((await SendAsync(host, 16, 11, PrJobCreate("PJ1"))).Items[1]));
-        var objAck = (await SendAsync(host, 14, 9, L(A("CJ1"), A("ControlJob"), L(
-            L(A("PROCESSINGCTRLSPEC"), L(A("PJ1"))),
-            L(A("STARTMETHOD"), SecsItem.Boolean(true)))))).Items[2].Items[0];
-        Assert.Equal(0, Ack(objAck));
-
-        // CJ Select, Start, Completed (5110); PJ Setup, Start, ProcessComplete (5100).
-        var ceids = new List<ulong>();
-        while (ceids.Count < 6)
-            ceids.Add(U((await NextAsync(host, 6, 11)).Items[1]));
-        Assert.Equal(new ulong[] { 5100, 5100, 5100, 5110, 5110, 5110 }, ceids.Order());
-        Assert.Equal([("PJ1", "PROCESS_COMPLETE")], Jobs(await SendAsync(host, 16, 17, L())));
-        Assert.Equal(["run:PJ1"], h.Semi.Calls);
-        Assert.Equal([SecsGemControlJobState.Selected, SecsGemControlJobState.Executing, SecsGemControlJobState.Completed], controlJobStates);
-
-        await h.StopAsync();
-        Assert.Equal(HsmsMessageType.SeparateReq, (await host.ReadAsync())!.Header.SType);
-        Assert.Null(await host.ReadAsync());
+        await h.Connector.DisconnectAsync();
+        await SeparatedAsync(host);
         Assert.False(h.Connector.IsConnected);
+    }
+
+    [Fact]
+    public async Task StopAndAFailingStartsRollback_LeaveNoBridgeToReportAnEvent()
+    {
+        await using var h = await StartAsync();
+        var firstBus = h.Bus;
+        h.Chambers.Down = true;
+        // RestartAsync stops the running plug-in, then the new start fails on the process system.
+        await Assert.ThrowsAsync<InvalidOperationException>(h.RestartAsync);
+        firstBus.GetEvent<PubSubEvent<ProcessStateChangedEvent>>().Publish(Executing);
+        h.Publish(Executing);
+        await Task.Delay(500);
+        Assert.Equal(0, SpooledS6F11(h));
+    }
+
+    [Fact]
+    public async Task ProcessJob_IsCreatedCommandedAndListed()
+    {
+        await using var h = await StartAsync();
+        var host = await h.ConnectHostAsync();
+        Assert.True(Bool((await SendAsync(host, 16, 11, PrJobCreate("PJ1"))).Items[1]));
+        Assert.True(Bool((await SendAsync(host, 16, 5, L(L(U4(1), A("PJ1")), L(A("CANCEL"), L())))).Items[0]));
+        Assert.Equal([("PJ1", "PROCESS_COMPLETE")], Jobs(await SendAsync(host, 16, 17, L())));
+    }
+
+    [Fact]
+    public async Task AutoStartControlJob_DrivesItsProcessJob_ReportsToTheHostAndPublishesItsStates()
+    {
+        await using var h = await StartAsync();
+        var states = h.Record((SecsGemControlJobStateChangedEvent e) => e.CurrentState);
+        var host = await h.ConnectHostAsync();
+        await CreateControlJobAsync(host);
+        // CJ Select and Start (5110), PJ Setup and Start (5100).
+        var ceids = new List<ulong>();
+        while (ceids.Count < 4)
+            ceids.Add(U((await NextAsync(host, 6, 11)).Items[1]));
+        Assert.Equal(new ulong[] { 5100, 5100, 5110, 5110 }, ceids.Order());
+        Assert.Equal([SecsGemControlJobState.Selected, SecsGemControlJobState.Executing], states.Take(2));
+    }
+
+    [Fact]
+    public async Task ProcessJobInProcessing_RunsOnTheSemiEntryToComplete()
+    {
+        await using var h = await StartAsync();
+        var states = h.Record((SecsGemProcessJobStateChangedEvent e) => e.CurrentState);
+        var host = await h.ConnectHostAsync();
+        await CreateControlJobAsync(host);
+        await UntilAsync(() => states.Contains(SecsGemProcessJobState.ProcessComplete));
+        Assert.Equal(["run:PJ1"], h.Semi.Calls);
+        Assert.Equal([("PJ1", "PROCESS_COMPLETE")], Jobs(await SendAsync(host, 16, 17, L())));
+    }
+
+    [Fact]
+    public async Task EquipmentStateChange_ReachesTheHostAsTheCeidMappedToTheTreesState()
+    {
+        await using var h = await StartAsync();
+        var host = await h.ConnectHostAsync();
+        h.Publish(new EqpStateChangedEvent());
+        Assert.Equal(5200ul, U((await NextAsync(host, 6, 11)).Items[1]));
+    }
+
+    [Fact]
+    public async Task ChamberRunning_ReachesTheHostAsTheMappedStartedCeid()
+    {
+        await using var h = await StartAsync();
+        var host = await h.ConnectHostAsync();
+        var run = Guid.NewGuid();
+        h.Chambers.Current["PM1"] = new(run, "RCP1", ProcessStatus.Running);
+        h.Publish(new ProcessStatusChangedEvent("PM1", run, ProcessStatus.Running));
+        Assert.Equal(5000ul, U((await NextAsync(host, 6, 11)).Items[1]));
     }
 
     [Fact]
@@ -78,7 +141,7 @@ public sealed class PluginJobTests
         await h.RestartAsync();
         host = await h.ConnectHostAsync();
         // The platform's process start is mapped to CEID 5000, which now carries report 7001.
-        h.Publish(new ProcessStateChangedEvent(GemProcessState.Executing, "PP1", ""));
+        h.Publish(Executing);
         var report = await NextAsync(host, 6, 11);
         Assert.Equal(5000ul, U(report.Items[1]));
         var linked = Assert.Single(report.Items[2].Items);
@@ -110,27 +173,28 @@ public sealed class PluginJobTests
     }
 
     [Fact]
-    public async Task ProcessProgram_SentWithS7F3_ComesBackWithS7F5()
+    public async Task ProcessProgram_SentWithS7F3_IsKeptByTheRecipeService_AndComesBackWithS7F5()
     {
         await using var h = await StartAsync();
         var host = await h.ConnectHostAsync();
         Assert.Equal(0, Ack(await SendAsync(host, 7, 3, L(A("PP1"), A("STEP1;STEP2")))));
         var program = await SendAsync(host, 7, 5, A("PP1"));
         Assert.Equal(["PP1", "STEP1;STEP2"], program.Items.Select(item => item.GetString()));
+        Assert.Equal("STEP1;STEP2", Assert.Single(h.Recipes.Versions).DataJson);
     }
 
     [Fact]
     public async Task SpooledReportsAndJobs_AreStillThereAfterRestart()
     {
         await using var h = await StartAsync();
-        h.Publish(new ProcessStateChangedEvent(GemProcessState.Executing, "PP1", ""));
+        h.Publish(Executing);
         await UntilAsync(() => SpooledS6F11(h) == 1);
         var host = await h.ConnectHostAsync();
         Assert.True(Bool((await SendAsync(host, 16, 11, PrJobCreate("PJ1"))).Items[1]));
 
         await h.RestartAsync();
         // A second report spooled after the restart joins the restored one.
-        h.Publish(new ProcessStateChangedEvent(GemProcessState.Executing, "PP1", ""));
+        h.Publish(Executing);
         await UntilAsync(() => SpooledS6F11(h) == 2);
         host = await h.ConnectHostAsync();
         Assert.Equal([("PJ1", "QUEUED")], Jobs(await SendAsync(host, 16, 17, L())));
@@ -156,7 +220,7 @@ public sealed class PluginJobTests
         {
             await using var h = await StartAsync(port: HsmsTestHost.PortOf(blocker));
             Assert.Contains(h.Log.Lines, line => line.StartsWith("ERROR ") && line.Contains("自动监听启动失败"));
-            h.Publish(new ProcessStateChangedEvent(GemProcessState.Executing, "PP1", ""));
+            h.Publish(Executing);
             await UntilAsync(() => SpooledS6F11(h) == 1);
 
             blocker.Stop();
@@ -168,6 +232,23 @@ public sealed class PluginJobTests
         {
             blocker.Stop();
         }
+    }
+
+    private static readonly ProcessStateChangedEvent Executing = new(GemProcessState.Executing, "PP1", "");
+
+    private static async Task SeparatedAsync(HsmsTestHost host)
+    {
+        Assert.Equal(HsmsMessageType.SeparateReq, (await host.ReadAsync())!.Header.SType);
+        Assert.Null(await host.ReadAsync());
+    }
+
+    private static async Task CreateControlJobAsync(HsmsTestHost host)
+    {
+        Assert.True(Bool((await SendAsync(host, 16, 11, PrJobCreate("PJ1"))).Items[1]));
+        var reply = await SendAsync(host, 14, 9, L(A("CJ1"), A("ControlJob"), L(
+            L(A("PROCESSINGCTRLSPEC"), L(A("PJ1"))),
+            L(A("STARTMETHOD"), SecsItem.Boolean(true)))));
+        Assert.Equal(0, Ack(reply.Items[2].Items[0]));
     }
 
     private static SecsItem PrJobCreate(string id)

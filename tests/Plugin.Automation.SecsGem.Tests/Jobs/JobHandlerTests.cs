@@ -48,6 +48,20 @@ public sealed class JobHandlerTests
         Assert.Equal([5110u, 5110u, 5100u, 5100u], _reports.Ceids);
     }
 
+    [Fact]
+    public async Task A_control_job_moves_on_to_its_next_process_job_once_one_completes()
+    {
+        await Send(_s16, 16, 11, PjCreate("PJ1"));
+        await Send(_s16, 16, 11, PjCreate("PJ2"));
+        await Send(_s14, 14, 9, CjCreate("CJ1", true, "PJ1", "PJ2"));
+        await CommandAsync("START");
+
+        await _jobs.NotifyProcessingCompletedAsync("PJ1", default);
+
+        Assert.Equal(["PJ1 PROCESS_COMPLETE", "PJ2 WAITING_FOR_START"], await ListAsync());
+        Assert.Equal(CjState.Executing, _jobs.FindControlJob("CJ1")!.State);
+    }
+
     [Theory]
     [InlineData("count", "", 8u)]
     [InlineData("blankId", "", 7u)]

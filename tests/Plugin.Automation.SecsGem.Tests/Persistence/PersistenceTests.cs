@@ -78,6 +78,17 @@ public sealed class PersistenceTests : IDisposable
     }
 
     [Fact]
+    public void Enqueue_PastMaxSpoolMessages_KeepsOnlyTheNewestInTheFile()
+    {
+        var store = new SecsGemSpoolQueueStore(_folder.Store, _folder.Paths);
+        var spool = new SecsGemPersistentSpoolService(new SecsGemSpoolService(), store, () => new SecsGemOptions());
+        for (var i = 1u; i <= 4; i++)
+            spool.TryEnqueue(S6F11(i), "down", 3);
+
+        Assert.Equal([2u, 3u, 4u], store.Load().Entries.Select(e => e.SystemBytes));
+    }
+
+    [Fact]
     public void FilteredDequeue_RemovesTheMatchingRecord()
     {
         var store = new SecsGemSpoolQueueStore(_folder.Store, _folder.Paths);

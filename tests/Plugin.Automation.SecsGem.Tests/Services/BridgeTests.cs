@@ -3,9 +3,6 @@ using BRAVANIA.Core.Abstractions;
 using BRAVANIA.Core.Events;
 using BRAVANIA.Core.Models;
 using BRAVANIA.Equipment.Events;
-using BRAVANIA.Equipment.Parts;
-using BRAVANIA.Equipment.States;
-using BRAVANIA.Process.Abstractions;
 using BRAVANIA.Process.Events;
 using BRAVANIA.Process.Models;
 using BRAVANIA.Safety.Events;
@@ -93,7 +90,7 @@ public sealed class BridgeTests : IDisposable
             M("EquipmentStateChanged", "Init", ceid: 10, enabled: false),
             M("EquipmentStateChanged", "Other", ceid: 11),
             M("equipmentstatechanged", "INIT", ceid: 12));
-        using var bridge = new SecsGemEquipmentServiceBridge(settings, _sender, new Tree(EquipmentState.Init), _bus);
+        using var bridge = new SecsGemEquipmentServiceBridge(settings, _sender, new DeviceTree(), _bus);
         bridge.Start();
 
         Publish(new EqpStateChangedEvent());
@@ -246,19 +243,5 @@ public sealed class BridgeTests : IDisposable
         public Task<SecsMessage?> SendTerminalMessageAsync(byte terminalId, string text, bool waitBit = false, CancellationToken ct = default) => throw new NotSupportedException();
         public Task<SecsMessage?> SendManualMessageAsync(byte stream, byte function, bool waitBit, string bodyText, CancellationToken ct = default) => throw new NotSupportedException();
         public Task<SecsMessage?> SendManualMessageByConnectionAsync(string connectionId, byte stream, byte function, bool waitBit, string bodyText, CancellationToken ct = default) => throw new NotSupportedException();
-    }
-
-    private sealed class Tree(EquipmentState state) : IDevicePartTree, IDevicePart, IEquipmentStateMachine
-    {
-        public IDevicePart Current => this;
-        public IEquipmentStateMachine StateMachine => this;
-        public EquipmentState CurrentState => state;
-    }
-
-    private sealed class Chambers : IProcessSystem
-    {
-        public Dictionary<string, ProcessExecutionContext> Current { get; } = [];
-        public IReadOnlyList<string> GetActiveChamberKeys() => [.. Current.Keys];
-        public ProcessExecutionContext? GetExecution(string chamberKey) => Current.GetValueOrDefault(chamberKey);
     }
 }

@@ -1,7 +1,5 @@
 using BRAVANIA.Core.Abstractions;
 using BRAVANIA.Machine.Configuration;
-using BRAVANIA.Recipe.Abstractions;
-using BRAVANIA.Recipe.Models;
 using BRAVANIA.SecsGem.Gem.Definitions;
 using Plugin.Automation.SecsGem.Services;
 
@@ -120,35 +118,5 @@ public sealed class SettingsAndStoreTests
         Assert.Equal(("PP1", "PP1"), (recipe.Name, recipe.Key));
         Assert.Equal(autoRelease ? new[] { "BODY1", "BODY2" } : [], recipes.Versions.Select(v => v.DataJson));
         Assert.Equal(autoRelease ? "BODY2" : null, (await store.FindAsync("PP1"))?.Body);
-    }
-
-    private sealed class RecipeServiceDouble : IRecipeWorkbenchService
-    {
-        public List<RecipeEntity> Recipes { get; } = [];
-        public List<RecipeVersion> Versions { get; } = [];
-
-        public Task<RecipeEntity?> FindRecipeByNameOrKeyAsync(string nameOrKey, CancellationToken ct = default)
-            => Task.FromResult(Recipes.FirstOrDefault(r => string.Equals(r.Key, nameOrKey, StringComparison.OrdinalIgnoreCase)));
-        public Task<IReadOnlyList<RecipeEntity>> ListRecipesAsync(string? filter, int pageIndex, int pageSize, CancellationToken ct = default)
-            => Task.FromResult<IReadOnlyList<RecipeEntity>>(Recipes);
-        public Task<RecipeEntity> CreateRecipeAsync(RecipeEntity recipe, CancellationToken ct = default)
-        {
-            recipe.RecipeId = Guid.NewGuid();
-            Recipes.Add(recipe);
-            return Task.FromResult(recipe);
-        }
-        public Task<RecipeVersion> SaveNewVersionAsync(Guid recipeId, string comment, string dataJson, string? setup, Guid profileRef, Guid? processId, string user, CancellationToken ct = default)
-        {
-            var version = new RecipeVersion { DataJson = dataJson, Setup = setup, ProfileRef = profileRef, ProcessId = processId };
-            Versions.Add(version);
-            Recipes.Single(r => r.RecipeId == recipeId).CurrentVersionNo = Versions.Count;
-            return Task.FromResult(version);
-        }
-        public Task<bool> SoftDeleteRecipeAsync(Guid recipeId, string reason, string user, CancellationToken ct = default)
-            => Task.FromResult(Recipes.RemoveAll(r => r.RecipeId == recipeId) > 0);
-        public Task<RecipeVersion?> GetRecipeVersionAsync(Guid recipeId, int versionNo, CancellationToken ct = default)
-            => Task.FromResult(Versions.ElementAtOrDefault(versionNo - 1));
-        public Task<IReadOnlyList<RecipeVersion>> GetRecipeVersionsAsync(Guid recipeId, CancellationToken ct = default)
-            => Task.FromResult<IReadOnlyList<RecipeVersion>>(Versions);
     }
 }

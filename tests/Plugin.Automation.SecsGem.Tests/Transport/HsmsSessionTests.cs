@@ -20,9 +20,7 @@ public sealed class HsmsSessionTests
     public async Task Passive_SelectsThenRoundTripsDataBothWaysAndLinktest()
     {
         var session = CreateSession(isActive: false, port: 0);
-        await session.ConnectAsync();
-        await using var host = await HsmsTestHost.ConnectAsync(ListenPort(session));
-        await host.SelectAsync();
+        await using var host = await SelectedHostAsync(session);
         Assert.Equal(HsmsConnectionState.Selected, session.State);
 
         // Host primary → handler → reply with the request's system bytes.
@@ -83,12 +81,34 @@ public sealed class HsmsSessionTests
     }
 
     [Fact]
+    public async Task Passive_HostsSeparateReq_EndsTheLink()
+    {
+        var session = CreateSession(isActive: false, port: 0);
+        await using var host = await SelectedHostAsync(session);
+
+        await host.WriteAsync(new HsmsFrame(SecsHeader.Control(HsmsMessageType.SeparateReq, 1), null));
+        Assert.Null(await host.ReadAsync());
+        await session.DisconnectAsync();
+    }
+
+    [Fact]
+    public async Task Selected_SendsALinktestEveryInterval()
+    {
+        var session = CreateSession(isActive: false, port: 0, linktestInterval: TimeSpan.FromMilliseconds(100));
+        await using var host = await SelectedHostAsync(session);
+
+        // ReceiveAsync answers each Linktest.req, so the link stays up for the next one.
+        for (var i = 0; i < 3; i++)
+            Assert.Equal(HsmsMessageType.LinktestReq, (await host.ReceiveAsync()).Header.SType);
+        Assert.Equal(HsmsConnectionState.Selected, session.State);
+        await session.DisconnectAsync();
+    }
+
+    [Fact]
     public async Task SendAsync_WithoutReplyWithinT3_ThrowsTimeout()
     {
         var session = CreateSession(isActive: false, port: 0);
-        await session.ConnectAsync();
-        await using var host = await HsmsTestHost.ConnectAsync(ListenPort(session));
-        await host.SelectAsync();
+        await using var host = await SelectedHostAsync(session);
 
         var send = session.SendAsync(SecsMessage.Create(0, 1, 1, replyExpected: true, systemBytes: 0, body: null));
         await host.ReceiveAsync();
@@ -109,18 +129,27 @@ public sealed class HsmsSessionTests
         Assert.Equal(HsmsConnectionState.NotConnected, session.State);
     }
 
-    private HsmsSession CreateSession(bool isActive, int port)
+    private HsmsSession CreateSession(bool isActive, int port, TimeSpan linktestInterval = default)
     {
         var second = TimeSpan.FromSeconds(1);
         var options = new SecsGemConnectionOptions
         {
             ConnectionId = "EapHost", IsActive = isActive, Host = "127.0.0.1", Port = port,
             ConnectTimeout = second, T3 = second, T5 = second, T6 = second, T7 = second, T8 = second,
-            AutoReconnect = false, LinktestInterval = TimeSpan.Zero
+            AutoReconnect = false, LinktestInterval = linktestInterval
         };
         var session = new HsmsSession(options, new SecsGemSessionState(), new EchoHandler(), new NoVariables());
         session.DiagnosticReceived += _diagnostics.Enqueue;
         return session;
+    }
+
+    /// <summary>Starts the passive session listening and connects a host that selects.</summary>
+    private static async Task<HsmsTestHost> SelectedHostAsync(HsmsSession session)
+    {
+        await session.ConnectAsync();
+        var host = await HsmsTestHost.ConnectAsync(ListenPort(session));
+        await host.SelectAsync();
+        return host;
     }
 
     /// <summary>Port 0 lets the listener pick a free port; the session's local endpoint tells which.</summary>
