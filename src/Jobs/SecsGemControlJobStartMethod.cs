@@ -6,6 +6,6 @@ public enum SecsGemControlJobStartMethod
     /// <summary>
     /// Explicit values are set because the numbers are exchanged with the host.
     /// </summary>
-    Auto = 0,
-    User = 1,
+    Auto = 1,
+    User = 0,
 }

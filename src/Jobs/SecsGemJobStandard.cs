@@ -4,10 +4,11 @@ namespace Plugin.Automation.SecsGem.Jobs;
 public static class SecsGemJobStandard
 {
     /// <summary>
-    /// Stream 16 carries every function code below; a code is meaningful only paired with this
-    /// stream.
+    /// Stream 16 carries every function code below except the create object codes, which pair with
+    /// stream 14; a code is meaningful only paired with its stream.
     /// </summary>
     public const byte ProcessingManagementStream = 16;
+    public const byte ObjectServicesStream = 14;
 
     public static class Function
     {
@@ -18,8 +19,8 @@ public static class SecsGemJobStandard
         public const byte ProcessJobCommandAcknowledge = 6;
         public const byte ProcessJobCreateEnhanced = 11;
         public const byte ProcessJobCreateEnhancedAcknowledge = 12;
-        public const byte ProcessJobListRequest = 17;
-        public const byte ProcessJobListData = 18;
+        public const byte ProcessJobListRequest = 19;
+        public const byte ProcessJobListData = 20;
         public const byte ControlJobCommand = 27;
         public const byte ControlJobCommandAcknowledge = 28;
         public const byte CreateObjectRequest = 9;

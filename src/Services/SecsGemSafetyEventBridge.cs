@@ -220,7 +220,7 @@ public sealed class SecsGemSafetyEventBridge : IDisposable
 
     /// <summary>
     /// 安全发送封装。
-    /// 吞掉链路异常并记录到 LastBridgeError，防止安全告警路径崩溃。
+    /// 吞掉发送异常并记录到 LastBridgeError，防止安全告警路径崩溃、队列停止。
     /// </summary>
     private async Task SendSafelyAsync(Func<Task> action)
     {
@@ -231,7 +231,7 @@ public sealed class SecsGemSafetyEventBridge : IDisposable
             // latest send.
             LastBridgeError = null;
         }
-        catch (Exception ex) when (ex is InvalidOperationException or IOException or TimeoutException)
+        catch (Exception ex)
         {
             LastBridgeError = ex;
         }

@@ -1447,6 +1447,9 @@ public sealed class SecsGemDebugViewModel : ObservableObject, IDisposable
         (SendAlarmCommand as RelayCommand)?.RaiseCanExecuteChanged();
         (SendTerminalMessageCommand as RelayCommand)?.RaiseCanExecuteChanged();
         (SendManualMessageCommand as RelayCommand)?.RaiseCanExecuteChanged();
+        (SendCarrierReadCommand as RelayCommand)?.RaiseCanExecuteChanged();
+        (QueryCarrierAttributesCommand as RelayCommand)?.RaiseCanExecuteChanged();
+        (ClearCarrierCommand as RelayCommand)?.RaiseCanExecuteChanged();
         (ConnectRfidCommand as RelayCommand)?.RaiseCanExecuteChanged();
         (DisconnectRfidCommand as RelayCommand)?.RaiseCanExecuteChanged();
         (SendRfidLinktestCommand as RelayCommand)?.RaiseCanExecuteChanged();

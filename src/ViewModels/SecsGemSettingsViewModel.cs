@@ -650,13 +650,14 @@ public sealed class SecsGemSettingsViewModel : ObservableObject, IDisposable
         // The first non-empty collection wins, in this order: EC, SV, DV, alarm, event, report.
         // The order differs from the selector's tab order on purpose of the chain only, not its
         // display.
+        // The report is selected first: its setter moves the detail pane to it.
+        SelectedReportDef = ReportDefinitions.FirstOrDefault();
         SelectedGemDef = (object?)EquipmentConstantDefinitions.FirstOrDefault()
             ?? VariableDefinitions.FirstOrDefault()
             ?? DataVariableDefinitions.FirstOrDefault()
             ?? AlarmDefinitions.FirstOrDefault()
             ?? EventDefinitions.FirstOrDefault()
             ?? (object?)ReportDefinitions.FirstOrDefault();
-        SelectedReportDef = ReportDefinitions.FirstOrDefault();
     }
 
     private void UpdateSelectedGemDefCategory(object? definition)

@@ -153,10 +153,13 @@ public sealed class BridgeTests : IDisposable
             M("ALARMTRIGGERED", "alm1", alid: 2),
             M("AlarmTriggered", "ALM2", alid: 3, enabled: false),
             M("MotionGuardViolation", "Speed", ceid: 501, enabled: false),
-            M("motionguardviolation", "zone", ceid: 500));
+            M("motionguardviolation", "zone", ceid: 500),
+            M("MotionGuardViolation", "Rejected", ceid: 499));
         using var bridge = new SecsGemSafetyEventBridge(settings, _sender, _bus);
         bridge.Start();
 
+        // The double refuses CEID 499 with an argument error; the reports after it still go out.
+        Publish(new MotionGuardViolationEvent("Rejected"));
         Publish(new AlarmChangedEvent(AlarmChangeKind.Triggered, Alarm("ALM2", "x")));
         Publish(new MotionGuardViolationEvent("Speed"));
         Publish(new AlarmChangedEvent(AlarmChangeKind.Triggered, Alarm("Alm1", "Door open")));
@@ -228,6 +231,7 @@ public sealed class BridgeTests : IDisposable
 
         public Task<SecsMessage?> SendEventReportAsync(uint dataId, uint ceid, uint rptId = 0, string variablesText = "", bool waitBit = false, CancellationToken ct = default)
         {
+            ArgumentOutOfRangeException.ThrowIfEqual(ceid, 499u);
             Calls.Enqueue($"E{ceid}");
             return Task.FromResult<SecsMessage?>(null);
         }
