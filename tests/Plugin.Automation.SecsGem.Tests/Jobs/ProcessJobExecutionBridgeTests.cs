@@ -4,6 +4,7 @@ using BRAVANIA.SecsGem.Secs2;
 using Plugin.Automation.SecsGem.Jobs;
 using Plugin.Automation.SecsGem.Services;
 using Prism.Events;
+using static Plugin.Automation.SecsGem.Tests.PluginHarness;
 
 namespace Plugin.Automation.SecsGem.Tests.Jobs;
 
@@ -65,12 +66,12 @@ public sealed class ProcessJobExecutionBridgeTests
         using var bridge = StartBridge(semi, new StandInPjMapper());
         var s16 = new S16ProcessingManagementStreamHandler(_jobs);
         await StartJobAsync();
-        await Until(() => semi.Calls.Contains("run:PJ1"));
+        await UntilAsync(() => semi.Calls.Contains("run:PJ1"));
 
         var body = SecsItem.List(SecsItem.List(SecsItem.U4(1), SecsItem.Ascii("PJ1")), SecsItem.List(SecsItem.Ascii(command), SecsItem.List()));
         var reply = await s16.HandleAsync(new HsmsFrame(SecsHeader.Data(1, 16, 5, true, 1), body), default);
         Assert.True((bool)reply.Body!.Items[0].GetValues()[0]);
-        await Until(() => _jobs.FindProcessJob("PJ1")!.State == SecsGemProcessJobState.ProcessComplete);
+        await UntilAsync(() => _jobs.FindProcessJob("PJ1")!.State == SecsGemProcessJobState.ProcessComplete);
         semi.Run.SetResult(new SemiJobResult(true, SemiJobStatus.Complete));
         await bridge.WaitForExecutionAsync("PJ1").WaitAsync(Timeout);
 
@@ -96,13 +97,6 @@ public sealed class ProcessJobExecutionBridgeTests
         }, default);
         await _jobs.ExecuteProcessJobCommandAsync("PJ1", SecsGemProcessJobTrigger.Setup, default);
         Assert.True((await _jobs.ExecuteProcessJobCommandAsync("PJ1", SecsGemProcessJobTrigger.Start, default)).Accepted);
-    }
-
-    private static async Task Until(Func<bool> condition)
-    {
-        for (var i = 0; i < 200 && !condition(); i++)
-            await Task.Delay(25);
-        Assert.True(condition());
     }
 
     private sealed class HeldSemiEntry : ISemiEntry

@@ -13,6 +13,7 @@ using BRAVANIA.SecsGem.Gem.Models;
 using BRAVANIA.SecsGem.Secs2;
 using Plugin.Automation.SecsGem.Services;
 using Prism.Events;
+using static Plugin.Automation.SecsGem.Tests.PluginHarness;
 
 namespace Plugin.Automation.SecsGem.Tests.Services;
 
@@ -56,30 +57,30 @@ public sealed class BridgeTests : IDisposable
         bridge.Start();
 
         Publish(new ProcessStateChangedEvent(GemProcessState.Executing, "RCP1", ""));
-        await Until(() => state.ProcessState == GemProcessState.Executing);
+        await UntilAsync(() => state.ProcessState == GemProcessState.Executing);
         Assert.Equal("RCP1", state.LoadedProcessProgramId);
 
         Publish(new ProcessStateChangedEvent(GemProcessState.Paused, "", ""));
-        await Until(() => state.ProcessState == GemProcessState.Paused);
+        await UntilAsync(() => state.ProcessState == GemProcessState.Paused);
         Assert.Equal("RCP1", state.LoadedProcessProgramId);
 
         Publish(new ProcessStateChangedEvent(GemProcessState.Aborted, "", "door open"));
-        await Until(() => state.ProcessState == GemProcessState.Aborted);
+        await UntilAsync(() => state.ProcessState == GemProcessState.Aborted);
         Assert.Equal(("RCP1", "door open"), (state.LoadedProcessProgramId, state.LastAbortReason));
 
         Publish(new ProcessStateChangedEvent(GemProcessState.Idle, "", ""));
-        await Until(() => state.ProcessState == GemProcessState.Idle);
+        await UntilAsync(() => state.ProcessState == GemProcessState.Idle);
         Assert.Equal("", state.LoadedProcessProgramId);
 
         Publish(new CarrierStateChangedEvent("LP1", "C1", "1101", true, "Clamped", "Loaded"));
-        await Until(() => state.CarrierId == "C1");
+        await UntilAsync(() => state.CarrierId == "C1");
         Assert.Equal(("LP1", "1101", "Clamped", "Loaded"), (state.LoadPortId, state.CarrierSlotMap, state.CarrierState, state.LoadPortState));
         Publish(new CarrierStateChangedEvent("LP1", "C1", "", true, "", "", isCleared: true));
-        await Until(() => state.CarrierId == "");
+        await UntilAsync(() => state.CarrierId == "");
         Assert.Equal("", state.LoadPortId);
 
         Publish(new MaterialStateChangedEvent("W1", "PM1", "InProcess", "C1", "1101", "robot"));
-        await Until(() => state.MaterialId == "W1");
+        await UntilAsync(() => state.MaterialId == "W1");
         Assert.Equal(("PM1", "InProcess", "robot"), (state.MaterialLocation, state.MaterialState, state.LastMaterialTrackingSource));
     }
 
@@ -212,17 +213,9 @@ public sealed class BridgeTests : IDisposable
 
     private async Task<string[]> WaitCalls(int count)
     {
-        await Until(() => _sender.Calls.Count >= count);
+        await UntilAsync(() => _sender.Calls.Count >= count);
         await Task.Delay(50);
         return [.. _sender.Calls];
-    }
-
-    private static async Task Until(Func<bool> condition)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(5);
-        while (!condition() && DateTime.UtcNow < deadline)
-            await Task.Delay(20);
-        Assert.True(condition());
     }
 
     private sealed class Sender : ISecsGemMessageSender
