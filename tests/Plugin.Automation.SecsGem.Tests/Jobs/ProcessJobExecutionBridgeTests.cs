@@ -10,7 +10,6 @@ namespace Plugin.Automation.SecsGem.Tests.Jobs;
 
 public sealed class ProcessJobExecutionBridgeTests
 {
-    private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(10);
     private readonly EventAggregator _bus = new();
     private readonly SecsGemJobManager _jobs;
 
@@ -23,7 +22,7 @@ public sealed class ProcessJobExecutionBridgeTests
         using var bridge = StartBridge(new StandInSemiEntry(), mapper);
 
         await StartJobAsync();
-        await bridge.WaitForExecutionAsync("PJ1").WaitAsync(Timeout);
+        await bridge.WaitForExecutionAsync("PJ1").WaitAsync(HsmsTestHost.Timeout);
 
         var request = Assert.Single(mapper.Requests);
         Assert.Equal(("PJ1", "C1", "R1", "80"), (request.ProcessJobId, request.CarrierId, request.RecipeId, request.RecipeParameters["temp"]));
@@ -50,7 +49,7 @@ public sealed class ProcessJobExecutionBridgeTests
         using var bridge = StartBridge(semi, mappers);
 
         await StartJobAsync();
-        await bridge.WaitForExecutionAsync("PJ1").WaitAsync(Timeout);
+        await bridge.WaitForExecutionAsync("PJ1").WaitAsync(HsmsTestHost.Timeout);
 
         Assert.Empty(semi.Calls);
         Assert.Equal(held ? SecsGemProcessJobState.Processing : SecsGemProcessJobState.ProcessComplete, _jobs.FindProcessJob("PJ1")!.State);
@@ -73,7 +72,7 @@ public sealed class ProcessJobExecutionBridgeTests
         Assert.True((bool)reply.Body!.Items[0].GetValues()[0]);
         await UntilAsync(() => _jobs.FindProcessJob("PJ1")!.State == SecsGemProcessJobState.ProcessComplete);
         semi.Run.SetResult(new SemiJobResult(true, SemiJobStatus.Complete));
-        await bridge.WaitForExecutionAsync("PJ1").WaitAsync(Timeout);
+        await bridge.WaitForExecutionAsync("PJ1").WaitAsync(HsmsTestHost.Timeout);
 
         Assert.Equal(["run:PJ1", call], semi.Calls);
         Assert.False(bridge.IsRecoveryPending("PJ1"));
