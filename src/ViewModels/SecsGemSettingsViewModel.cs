@@ -647,11 +647,11 @@ public sealed class SecsGemSettingsViewModel : ObservableObject, IDisposable
             EquipmentConstantDefinitions.Add(new SecsGemEcDefRowViewModel(definition));
         }
 
+        // The report is selected first: its setter moves the detail pane to it.
+        SelectedReportDef = ReportDefinitions.FirstOrDefault();
         // The first non-empty collection wins, in this order: EC, SV, DV, alarm, event, report.
         // The order differs from the selector's tab order on purpose of the chain only, not its
         // display.
-        // The report is selected first: its setter moves the detail pane to it.
-        SelectedReportDef = ReportDefinitions.FirstOrDefault();
         SelectedGemDef = (object?)EquipmentConstantDefinitions.FirstOrDefault()
             ?? VariableDefinitions.FirstOrDefault()
             ?? DataVariableDefinitions.FirstOrDefault()
