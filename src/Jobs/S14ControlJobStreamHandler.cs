@@ -28,10 +28,10 @@ public sealed class S14ControlJobStreamHandler : ISecsStreamHandler
         _sessionState = sessionState;
     }
 
-    public byte Stream => 14;
+    public byte Stream => SecsGemJobStandard.ObjectServicesStream;
 
     public bool CanHandle(byte stream, byte function)
-        => stream == Stream && function == 9;
+        => stream == Stream && function == SecsGemJobStandard.Function.CreateObjectRequest;
 
     public async Task<HsmsFrame> HandleAsync(HsmsFrame request, CancellationToken cancellationToken)
     {
@@ -54,7 +54,7 @@ public sealed class S14ControlJobStreamHandler : ISecsStreamHandler
         {
             // Refused before parsing, so the reply echoes an empty OBJSPEC, not the one the host
             // sent.
-            return CreateReply(string.Empty, SecsGemJobResult.Fail(12, "控制模式不是 OnlineRemote，拒绝创建 CtrlJob。"));
+            return CreateReply(string.Empty, SecsGemJobResult.Fail(SecsGemJobStandard.ErrorCode.ParametersImproperlySpecified, "控制模式不是 OnlineRemote，拒绝创建 CtrlJob。"));
         }
 
         if (!TryReadCreateObjectRequest(requestBody, out var objectSpec, out var controlJob, out var error))
@@ -80,7 +80,7 @@ public sealed class S14ControlJobStreamHandler : ISecsStreamHandler
         // without a type check.
         if (requestBody is null || !requestBody.IsList || requestBody.Items.Count != 3 || !requestBody.Items[2].IsList)
         {
-            error = SecsGemJobResult.Fail(8, "S14F9 体必须是 L[3]{ OBJSPEC, OBJTYPE, L 属性 }。");
+            error = SecsGemJobResult.Fail(SecsGemJobStandard.ErrorCode.SyntaxError, "S14F9 体必须是 L[3]{ OBJSPEC, OBJTYPE, L 属性 }。");
             return false;
         }
 
@@ -90,7 +90,7 @@ public sealed class S14ControlJobStreamHandler : ISecsStreamHandler
         var objectType = SecsGemJobSecsItemReader.ReadAscii(requestBody.Items[1]).Trim().ToUpperInvariant();
         if (objectType != ControlJobObjectType)
         {
-            error = SecsGemJobResult.Fail(7, "仅支持 OBJTYPE=ControlJob，收到：" + objectType);
+            error = SecsGemJobResult.Fail(SecsGemJobStandard.ErrorCode.InvalidAttributeValue, "仅支持 OBJTYPE=ControlJob，收到：" + objectType);
             return false;
         }
 
@@ -106,7 +106,7 @@ public sealed class S14ControlJobStreamHandler : ISecsStreamHandler
         {
             if (!attr.IsList || attr.Items.Count != 2)
             {
-                error = SecsGemJobResult.Fail(8, "S14F9 属性必须是 L[2]{ ATTRID, ATTRDATA }。");
+                error = SecsGemJobResult.Fail(SecsGemJobStandard.ErrorCode.SyntaxError, "S14F9 属性必须是 L[2]{ ATTRID, ATTRDATA }。");
                 return false;
             }
 
@@ -121,7 +121,7 @@ public sealed class S14ControlJobStreamHandler : ISecsStreamHandler
                 case "PROCESSINGCTRLSPEC":
                     if (!attrData.IsList)
                     {
-                        error = SecsGemJobResult.Fail(7, "PROCESSINGCTRLSPEC 必须是 PRJOBID 列表。");
+                        error = SecsGemJobResult.Fail(SecsGemJobStandard.ErrorCode.InvalidAttributeValue, "PROCESSINGCTRLSPEC 必须是 PRJOBID 列表。");
                         return false;
                     }
 

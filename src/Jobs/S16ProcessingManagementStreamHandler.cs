@@ -42,19 +42,19 @@ public sealed class S16ProcessingManagementStreamHandler : ISecsStreamHandler
         _sessionState = sessionState;
     }
 
-    public byte Stream => 16;
+    public byte Stream => SecsGemJobStandard.ProcessingManagementStream;
 
     public bool CanHandle(byte stream, byte function)
-        => stream == Stream && function is 5 or 11 or 17 or 27;
+        => stream == Stream && function is SecsGemJobStandard.Function.ProcessJobCommand or SecsGemJobStandard.Function.ProcessJobCreateEnhanced or 17 or SecsGemJobStandard.Function.ControlJobCommand;
 
     public async Task<HsmsFrame> HandleAsync(HsmsFrame request, CancellationToken cancellationToken)
     {
         SecsItem body = request.Header.Function switch
         {
-            11 => await CreateS16F12BodyAsync(request.Body, cancellationToken).ConfigureAwait(false),
-            5 => await CreateS16F6BodyAsync(request.Body, cancellationToken).ConfigureAwait(false),
+            SecsGemJobStandard.Function.ProcessJobCreateEnhanced => await CreateS16F12BodyAsync(request.Body, cancellationToken).ConfigureAwait(false),
+            SecsGemJobStandard.Function.ProcessJobCommand => await CreateS16F6BodyAsync(request.Body, cancellationToken).ConfigureAwait(false),
             17 => CreateS16F18Body(),
-            27 => await CreateS16F28BodyAsync(request.Body, cancellationToken).ConfigureAwait(false),
+            SecsGemJobStandard.Function.ControlJobCommand => await CreateS16F28BodyAsync(request.Body, cancellationToken).ConfigureAwait(false),
             _ => throw new InvalidDataException($"不支持的 S16F{request.Header.Function}。")
         };
         // Each reply uses function + 1, carries the request's system bytes and clears the wait
@@ -67,7 +67,7 @@ public sealed class S16ProcessingManagementStreamHandler : ISecsStreamHandler
     {
         if (!CanModifyJobs())
         {
-            return CreateProcessJobCreateReply(string.Empty, SecsGemJobResult.Fail(12, "控制模式不是 OnlineRemote，拒绝创建 PRJob。"));
+            return CreateProcessJobCreateReply(string.Empty, SecsGemJobResult.Fail(SecsGemJobStandard.ErrorCode.ParametersImproperlySpecified, "控制模式不是 OnlineRemote，拒绝创建 PRJob。"));
         }
 
         if (!TryReadProcessJobCreateEnhanced(requestBody, out var processJob, out var error))
@@ -86,7 +86,7 @@ public sealed class S16ProcessingManagementStreamHandler : ISecsStreamHandler
     {
         if (!CanModifyJobs())
         {
-            return CreateAckReply(SecsGemJobResult.Fail(12, "控制模式不是 OnlineRemote，拒绝 PRJob 命令。"));
+            return CreateAckReply(SecsGemJobResult.Fail(SecsGemJobStandard.ErrorCode.ParametersImproperlySpecified, "控制模式不是 OnlineRemote，拒绝 PRJob 命令。"));
         }
 
         if (!TryReadProcessJobCommand(requestBody, out var processJobId, out var commandName, out var error))
@@ -96,7 +96,7 @@ public sealed class S16ProcessingManagementStreamHandler : ISecsStreamHandler
 
         if (!TryMapProcessJobCommand(commandName, out var trigger))
         {
-            return CreateAckReply(SecsGemJobResult.Fail(7, "不支持的 PRCMDNAME：" + commandName));
+            return CreateAckReply(SecsGemJobResult.Fail(SecsGemJobStandard.ErrorCode.InvalidAttributeValue, "不支持的 PRCMDNAME：" + commandName));
         }
 
         var result = await _processJobManager.ExecuteProcessJobCommandAsync(processJobId, trigger, cancellationToken).ConfigureAwait(false);
@@ -119,7 +119,7 @@ public sealed class S16ProcessingManagementStreamHandler : ISecsStreamHandler
     {
         if (!CanModifyJobs())
         {
-            return CreateAckReply(SecsGemJobResult.Fail(12, "控制模式不是 OnlineRemote，拒绝 CtrlJob 命令。"));
+            return CreateAckReply(SecsGemJobResult.Fail(SecsGemJobStandard.ErrorCode.ParametersImproperlySpecified, "控制模式不是 OnlineRemote，拒绝 CtrlJob 命令。"));
         }
 
         if (!TryReadControlJobCommand(requestBody, out var controlJobId, out var commandCode, out var error))
@@ -129,7 +129,7 @@ public sealed class S16ProcessingManagementStreamHandler : ISecsStreamHandler
 
         if (!TryMapControlJobCommand(commandCode, out var trigger))
         {
-            return CreateAckReply(SecsGemJobResult.Fail(7, $"不支持的 CTLJOBCMD：{commandCode}"));
+            return CreateAckReply(SecsGemJobResult.Fail(SecsGemJobStandard.ErrorCode.InvalidAttributeValue, $"不支持的 CTLJOBCMD：{commandCode}"));
         }
 
         var result = await _controlJobManager.ExecuteControlJobCommandAsync(controlJobId, trigger, cancellationToken).ConfigureAwait(false);
@@ -150,37 +150,37 @@ public sealed class S16ProcessingManagementStreamHandler : ISecsStreamHandler
         // Item 0 (DATAID) is never read, and only its presence is required by the count of six.
         if (requestBody is null || !requestBody.IsList || requestBody.Items.Count != 6)
         {
-            error = SecsGemJobResult.Fail(8, "S16F11 体必须是 L[6]{DATAID, PRJOBID, MF, 物料, 配方, PRPROCESSSTART}。");
+            error = SecsGemJobResult.Fail(SecsGemJobStandard.ErrorCode.SyntaxError, "S16F11 体必须是 L[6]{DATAID, PRJOBID, MF, 物料, 配方, PRPROCESSSTART}。");
             return false;
         }
 
         var processJobId = SecsGemJobSecsItemReader.ReadAscii(requestBody.Items[1]).Trim();
         if (string.IsNullOrWhiteSpace(processJobId))
         {
-            error = SecsGemJobResult.Fail(7, "PRJOBID 不能为空。");
+            error = SecsGemJobResult.Fail(SecsGemJobStandard.ErrorCode.InvalidAttributeValue, "PRJOBID 不能为空。");
             return false;
         }
 
         // Anything other than an unsigned value equal to 13 is refused with code 7.
         if (!SecsGemJobSecsItemReader.TryReadUnsigned(requestBody.Items[2], out var materialFormat)
-            || materialFormat != 13)
+            || materialFormat != SecsGemJobStandard.MaterialFormat.CarrierAndSlot)
         {
             processJob = new SecsGemProcessJob { ProcessJobId = processJobId };
-            error = SecsGemJobResult.Fail(7, "仅支持 MF=13（载具/槽位）。");
+            error = SecsGemJobResult.Fail(SecsGemJobStandard.ErrorCode.InvalidAttributeValue, "仅支持 MF=13（载具/槽位）。");
             return false;
         }
 
         if (!TryReadMaterials(requestBody.Items[3], out var materials))
         {
             processJob = new SecsGemProcessJob { ProcessJobId = processJobId };
-            error = SecsGemJobResult.Fail(8, "物料清单必须是 L[m]{ L[2]{ CARRIERID, L 槽位 } }。");
+            error = SecsGemJobResult.Fail(SecsGemJobStandard.ErrorCode.SyntaxError, "物料清单必须是 L[m]{ L[2]{ CARRIERID, L 槽位 } }。");
             return false;
         }
 
         if (!TryReadRecipeSpecification(requestBody.Items[4], out var recipeMethod, out var recipeId, out var recipeParameters))
         {
             processJob = new SecsGemProcessJob { ProcessJobId = processJobId };
-            error = SecsGemJobResult.Fail(8, "配方引用必须是 L[3]{ PRRECIPEMETHOD, RCPSPEC, L 参数 }。");
+            error = SecsGemJobResult.Fail(SecsGemJobStandard.ErrorCode.SyntaxError, "配方引用必须是 L[3]{ PRRECIPEMETHOD, RCPSPEC, L 参数 }。");
             return false;
         }
 
@@ -257,7 +257,7 @@ public sealed class S16ProcessingManagementStreamHandler : ISecsStreamHandler
 
         // Only recipe methods 1 and 2 are accepted; anything else fails the whole create request.
         if (!SecsGemJobSecsItemReader.TryReadUnsigned(item.Items[0], out var method)
-            || method is not 1 and not 2)
+            || method is not SecsGemJobStandard.RecipeMethod.RecipeOnly and not SecsGemJobStandard.RecipeMethod.RecipeWithVariantParameters)
         {
             return false;
         }
@@ -302,7 +302,7 @@ public sealed class S16ProcessingManagementStreamHandler : ISecsStreamHandler
             || !requestBody.Items[1].IsList
             || requestBody.Items[1].Items.Count != 2)
         {
-            error = SecsGemJobResult.Fail(8, "S16F5 体必须是 L[2]{ L[2]{DATAID, PRJOBID}, L[2]{PRCMDNAME, L 参数} }。");
+            error = SecsGemJobResult.Fail(SecsGemJobStandard.ErrorCode.SyntaxError, "S16F5 体必须是 L[2]{ L[2]{DATAID, PRJOBID}, L[2]{PRCMDNAME, L 参数} }。");
             return false;
         }
 
@@ -313,7 +313,7 @@ public sealed class S16ProcessingManagementStreamHandler : ISecsStreamHandler
         commandName = SecsGemJobSecsItemReader.ReadAscii(requestBody.Items[1].Items[0]).Trim().ToUpperInvariant();
         if (string.IsNullOrWhiteSpace(processJobId) || string.IsNullOrWhiteSpace(commandName))
         {
-            error = SecsGemJobResult.Fail(7, "PRJOBID 与 PRCMDNAME 不能为空。");
+            error = SecsGemJobResult.Fail(SecsGemJobStandard.ErrorCode.InvalidAttributeValue, "PRJOBID 与 PRCMDNAME 不能为空。");
             return false;
         }
 
@@ -331,7 +331,7 @@ public sealed class S16ProcessingManagementStreamHandler : ISecsStreamHandler
         // never read.
         if (requestBody is null || !requestBody.IsList || requestBody.Items.Count < 2)
         {
-            error = SecsGemJobResult.Fail(8, "S16F27 体必须是 L[3]{ CTRLJOBID, CTLJOBCMD, L 参数 }。");
+            error = SecsGemJobResult.Fail(SecsGemJobStandard.ErrorCode.SyntaxError, "S16F27 体必须是 L[3]{ CTRLJOBID, CTLJOBCMD, L 参数 }。");
             return false;
         }
 
@@ -339,7 +339,7 @@ public sealed class S16ProcessingManagementStreamHandler : ISecsStreamHandler
         if (string.IsNullOrWhiteSpace(controlJobId) || !SecsGemJobSecsItemReader.TryReadUnsigned(requestBody.Items[1], out commandCode))
         {
             // This message is also returned when CTLJOBCMD is present but not an unsigned value.
-            error = SecsGemJobResult.Fail(7, "CTRLJOBID 与 CTLJOBCMD 不能为空。");
+            error = SecsGemJobResult.Fail(SecsGemJobStandard.ErrorCode.InvalidAttributeValue, "CTRLJOBID 与 CTLJOBCMD 不能为空。");
             return false;
         }
 
@@ -352,16 +352,16 @@ public sealed class S16ProcessingManagementStreamHandler : ISecsStreamHandler
     {
         switch (commandName)
         {
-            case "START":
+            case SecsGemJobStandard.ProcessJobCommandName.Start:
                 trigger = SecsGemProcessJobTrigger.Start;
                 return true;
-            case "STOP":
+            case SecsGemJobStandard.ProcessJobCommandName.Stop:
                 trigger = SecsGemProcessJobTrigger.Stop;
                 return true;
-            case "ABORT":
+            case SecsGemJobStandard.ProcessJobCommandName.Abort:
                 trigger = SecsGemProcessJobTrigger.Abort;
                 return true;
-            case "CANCEL":
+            case SecsGemJobStandard.ProcessJobCommandName.Cancel:
                 trigger = SecsGemProcessJobTrigger.Cancel;
                 return true;
             default:
@@ -378,17 +378,17 @@ public sealed class S16ProcessingManagementStreamHandler : ISecsStreamHandler
         // code 7.
         switch (commandCode)
         {
-            case 1:
+            case SecsGemJobStandard.ControlJobCommandCode.Start:
                 trigger = SecsGemControlJobTrigger.Start;
                 return true;
-            case 6:
+            case SecsGemJobStandard.ControlJobCommandCode.Stop:
                 trigger = SecsGemControlJobTrigger.Stop;
                 return true;
-            case 7:
+            case SecsGemJobStandard.ControlJobCommandCode.Abort:
                 trigger = SecsGemControlJobTrigger.Abort;
                 return true;
-            case 4:
-            case 5:
+            case SecsGemJobStandard.ControlJobCommandCode.Cancel:
+            case SecsGemJobStandard.ControlJobCommandCode.Deselect:
                 trigger = SecsGemControlJobTrigger.Cancel;
                 return true;
             default:

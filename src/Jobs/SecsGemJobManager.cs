@@ -82,9 +82,9 @@ public sealed class SecsGemJobManager : ISecsGemProcessJobManager, ISecsGemContr
     public async Task<SecsGemJobResult> CreateProcessJobAsync(SecsGemProcessJob processJob, CancellationToken cancellationToken)
     {
         if (string.IsNullOrWhiteSpace(processJob.ProcessJobId))
-            return SecsGemJobResult.Fail(7, "PRJOBID 不能为空。");
+            return SecsGemJobResult.Fail(SecsGemJobStandard.ErrorCode.InvalidAttributeValue, "PRJOBID 不能为空。");
         if (string.IsNullOrWhiteSpace(processJob.RecipeId))
-            return SecsGemJobResult.Fail(7, "RCPSPEC（RecipeID）不能为空。");
+            return SecsGemJobResult.Fail(SecsGemJobStandard.ErrorCode.InvalidAttributeValue, "RCPSPEC（RecipeID）不能为空。");
 
         // Creating a job queues no notifications, so this flush does nothing; it keeps the create
         // path in the same shape as the others.
@@ -92,7 +92,7 @@ public sealed class SecsGemJobManager : ISecsGemProcessJobManager, ISecsGemContr
         lock (_sync)
         {
             if (_processJobs.ContainsKey(processJob.ProcessJobId))
-                return SecsGemJobResult.Fail(11, "PRJOBID 已存在：" + processJob.ProcessJobId);
+                return SecsGemJobResult.Fail(SecsGemJobStandard.ErrorCode.ObjectIdentifierInUse, "PRJOBID 已存在：" + processJob.ProcessJobId);
 
             // Any state the caller set is overwritten, so a new job always starts in Queued.
             processJob.State = SecsGemProcessJobState.Queued;
@@ -117,7 +117,7 @@ public sealed class SecsGemJobManager : ISecsGemProcessJobManager, ISecsGemContr
         lock (_sync)
         {
             if (!_processJobs.TryGetValue(processJobId, out var processJob))
-                return SecsGemJobResult.Fail(3, "未知 PRJOBID：" + processJobId);
+                return SecsGemJobResult.Fail(SecsGemJobStandard.ErrorCode.UnknownObjectInstance, "未知 PRJOBID：" + processJobId);
 
             // A rejected trigger leaves the state unchanged, saves nothing and queues no
             // notifications.
@@ -146,7 +146,7 @@ public sealed class SecsGemJobManager : ISecsGemProcessJobManager, ISecsGemContr
         lock (_sync)
         {
             if (!_processJobs.TryGetValue(processJobId, out var processJob))
-                return SecsGemJobResult.Fail(3, "未知 PRJOBID：" + processJobId);
+                return SecsGemJobResult.Fail(SecsGemJobStandard.ErrorCode.UnknownObjectInstance, "未知 PRJOBID：" + processJobId);
 
             // Any state other than Processing, Stopping or Aborting falls back to
             // ProcessingCompleted, so the state machine decides whether to reject it with HCACK
@@ -179,9 +179,9 @@ public sealed class SecsGemJobManager : ISecsGemProcessJobManager, ISecsGemContr
         lock (_sync)
         {
             if (!_processJobs.TryGetValue(processJobId, out var processJob))
-                return Task.FromResult(SecsGemJobResult.Fail(3, "未知 PRJOBID：" + processJobId));
+                return Task.FromResult(SecsGemJobResult.Fail(SecsGemJobStandard.ErrorCode.UnknownObjectInstance, "未知 PRJOBID：" + processJobId));
             if (!SecsGemProcessJobStateMachine.IsTerminal(processJob.State))
-                return Task.FromResult(SecsGemJobResult.Fail(12, $"PRJob {processJobId} 尚未到达 PROCESS_COMPLETE，不能移除。"));
+                return Task.FromResult(SecsGemJobResult.Fail(SecsGemJobStandard.ErrorCode.ParametersImproperlySpecified, $"PRJob {processJobId} 尚未到达 PROCESS_COMPLETE，不能移除。"));
 
             // Control jobs that list this ID keep it; later passes skip the missing job as if it
             // were finished.
@@ -213,21 +213,21 @@ public sealed class SecsGemJobManager : ISecsGemProcessJobManager, ISecsGemContr
     public async Task<SecsGemJobResult> CreateControlJobAsync(SecsGemControlJob controlJob, CancellationToken cancellationToken)
     {
         if (string.IsNullOrWhiteSpace(controlJob.ControlJobId))
-            return SecsGemJobResult.Fail(7, "CTRLJOBID 不能为空。");
+            return SecsGemJobResult.Fail(SecsGemJobStandard.ErrorCode.InvalidAttributeValue, "CTRLJOBID 不能为空。");
         if (controlJob.ProcessJobIds.Count == 0)
-            return SecsGemJobResult.Fail(7, "ProcessingCtrlSpec 至少要引用一个 PRJob。");
+            return SecsGemJobResult.Fail(SecsGemJobStandard.ErrorCode.InvalidAttributeValue, "ProcessingCtrlSpec 至少要引用一个 PRJob。");
 
         var notifications = new List<Func<CancellationToken, Task>>();
         lock (_sync)
         {
             if (_controlJobs.ContainsKey(controlJob.ControlJobId))
-                return SecsGemJobResult.Fail(11, "CTRLJOBID 已存在：" + controlJob.ControlJobId);
+                return SecsGemJobResult.Fail(SecsGemJobStandard.ErrorCode.ObjectIdentifierInUse, "CTRLJOBID 已存在：" + controlJob.ControlJobId);
 
             // The first unknown ID fails the whole request before anything is stored, so a partly
             // valid control job is never registered.
             var missing = controlJob.ProcessJobIds.FirstOrDefault(id => !_processJobs.ContainsKey(id));
             if (missing is not null)
-                return SecsGemJobResult.Fail(3, "引用了未知 PRJOBID：" + missing);
+                return SecsGemJobResult.Fail(SecsGemJobStandard.ErrorCode.UnknownObjectInstance, "引用了未知 PRJOBID：" + missing);
 
             controlJob.State = SecsGemControlJobState.Queued;
             _controlJobs[controlJob.ControlJobId] = controlJob;
@@ -262,7 +262,7 @@ public sealed class SecsGemJobManager : ISecsGemProcessJobManager, ISecsGemContr
         lock (_sync)
         {
             if (!_controlJobs.TryGetValue(controlJobId, out var controlJob))
-                return SecsGemJobResult.Fail(3, "未知 CTRLJOBID：" + controlJobId);
+                return SecsGemJobResult.Fail(SecsGemJobStandard.ErrorCode.UnknownObjectInstance, "未知 CTRLJOBID：" + controlJobId);
 
             result = ExecuteControlJobCommandLocked(controlJob, trigger, notifications);
             // A failed Select before Start returns that failure, so nothing is saved.
@@ -280,9 +280,9 @@ public sealed class SecsGemJobManager : ISecsGemProcessJobManager, ISecsGemContr
         lock (_sync)
         {
             if (!_controlJobs.TryGetValue(controlJobId, out var controlJob))
-                return Task.FromResult(SecsGemJobResult.Fail(3, "未知 CTRLJOBID：" + controlJobId));
+                return Task.FromResult(SecsGemJobResult.Fail(SecsGemJobStandard.ErrorCode.UnknownObjectInstance, "未知 CTRLJOBID：" + controlJobId));
             if (!SecsGemControlJobStateMachine.IsTerminal(controlJob.State))
-                return Task.FromResult(SecsGemJobResult.Fail(12, $"CtrlJob {controlJobId} 尚未 COMPLETED，不能移除。"));
+                return Task.FromResult(SecsGemJobResult.Fail(SecsGemJobStandard.ErrorCode.ParametersImproperlySpecified, $"CtrlJob {controlJobId} 尚未 COMPLETED，不能移除。"));
 
             _controlJobs.Remove(controlJobId);
             SaveSnapshotLocked();
@@ -335,7 +335,7 @@ public sealed class SecsGemJobManager : ISecsGemProcessJobManager, ISecsGemContr
         List<Func<CancellationToken, Task>> notifications)
     {
         if (!SecsGemProcessJobStateMachine.TryTransition(processJob.State, trigger, out var next))
-            return SecsGemJobResult.Fail(12, $"PRJob {processJob.ProcessJobId} 状态 {processJob.State} 不接受 {trigger}。");
+            return SecsGemJobResult.Fail(SecsGemJobStandard.ErrorCode.ParametersImproperlySpecified, $"PRJob {processJob.ProcessJobId} 状态 {processJob.State} 不接受 {trigger}。");
 
         var previous = processJob.State;
         processJob.State = next;
@@ -363,7 +363,7 @@ public sealed class SecsGemJobManager : ISecsGemProcessJobManager, ISecsGemContr
             var publisher = _eventReportPublisher;
             // The report carries only the CEID; the host reads the current values when the report
             // is sent, which may be after later transitions.
-            notifications.Add(ct => publisher.PublishAsync(5100, ct));
+            notifications.Add(ct => publisher.PublishAsync(SecsGemJobStandard.CollectionEvent.ProcessJobStateChangedEventId, ct));
         }
 
         return SecsGemJobResult.Success;
@@ -375,7 +375,7 @@ public sealed class SecsGemJobManager : ISecsGemProcessJobManager, ISecsGemContr
         List<Func<CancellationToken, Task>> notifications)
     {
         if (!SecsGemControlJobStateMachine.TryTransition(controlJob.State, trigger, out var next))
-            return SecsGemJobResult.Fail(12, $"CtrlJob {controlJob.ControlJobId} 状态 {controlJob.State} 不接受 {trigger}。");
+            return SecsGemJobResult.Fail(SecsGemJobStandard.ErrorCode.ParametersImproperlySpecified, $"CtrlJob {controlJob.ControlJobId} 状态 {controlJob.State} 不接受 {trigger}。");
 
         var previous = controlJob.State;
         controlJob.State = next;
@@ -385,7 +385,7 @@ public sealed class SecsGemJobManager : ISecsGemProcessJobManager, ISecsGemContr
         if (_eventReportPublisher is not null)
         {
             var publisher = _eventReportPublisher;
-            notifications.Add(ct => publisher.PublishAsync(5110, ct));
+            notifications.Add(ct => publisher.PublishAsync(SecsGemJobStandard.CollectionEvent.ControlJobStateChangedEventId, ct));
         }
         return SecsGemJobResult.Success;
     }
