@@ -1,4 +1,3 @@
-using Plugin.Automation.SecsGem.Jobs;
 using BRAVANIA.SecsGem.Gem.Abstractions;
 using BRAVANIA.SecsGem.Secs2;
 
@@ -169,7 +168,7 @@ public sealed class S14ControlJobStreamHandler : ISecsStreamHandler
     private static SecsItem CreateReply(string objectSpec, SecsGemJobResult result)
     {
         // OBJACK is 0 when accepted and 1 when refused; the error list stays empty on acceptance.
-        var hcAck = result.Accepted ? ObjectAckSuccess : ObjectAckFailed;
+        var objectAck = result.Accepted ? ObjectAckSuccess : ObjectAckFailed;
         var errorList = result.Accepted
             ? SecsItem.List()
             : SecsItem.List(SecsItem.List(SecsItem.U4(result.ErrorCode), SecsItem.Ascii(result.ErrorText)));
@@ -177,7 +176,7 @@ public sealed class S14ControlJobStreamHandler : ISecsStreamHandler
             SecsItem.Ascii(objectSpec),
             SecsItem.List(),
             SecsItem.List(
-                SecsItem.Binary(hcAck),
+                SecsItem.Binary(objectAck),
                 errorList));
     }
 }

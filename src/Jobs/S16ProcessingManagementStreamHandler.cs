@@ -1,4 +1,3 @@
-using Plugin.Automation.SecsGem.Jobs;
 using BRAVANIA.SecsGem.Gem.Abstractions;
 using BRAVANIA.SecsGem.Gem.Models;
 using BRAVANIA.SecsGem.Secs2;

@@ -172,7 +172,7 @@ public sealed class SecsGemJobManager : ISecsGemProcessJobManager, ISecsGemContr
     }
 
     /// <summary>
-    /// S16F11 PRJobDelete。非终态 job 返回 HCACK 12 拒绝；终态 job 只移除跟踪记录。
+    /// PRJob 移除。非终态 job 返回 HCACK 12 拒绝；终态 job 只移除跟踪记录。
     /// </summary>
     public Task<SecsGemJobResult> RemoveProcessJobAsync(string processJobId, CancellationToken cancellationToken)
     {
@@ -207,7 +207,7 @@ public sealed class SecsGemJobManager : ISecsGemProcessJobManager, ISecsGemContr
     }
 
     /// <summary>
-    /// S14F21 CreateJob。引用的 PRJob 必须已存在；StartMethod=Auto 时一次请求内完成
+    /// S14F9 CreateObject。引用的 PRJob 必须已存在；StartMethod=Auto 时一次请求内完成
     /// Select + Start，否则停在 Queued 等待后续 Control Job 指令。
     /// </summary>
     public async Task<SecsGemJobResult> CreateControlJobAsync(SecsGemControlJob controlJob, CancellationToken cancellationToken)
