@@ -66,7 +66,7 @@ public sealed class SecsGemSettingsViewModel : ObservableObject, IDisposable
     private string _softRev = string.Empty;
     private string _statusMessage = Loc.T("SecsGem.Debug.StatusReady", "准备就绪");
     private object? _selectedGemDef;
-    private string _selectedGemDefCategory = "EquipmentConstants";
+    private string _selectedGemDefCategory = GemDefCategoryKeys.EquipmentConstants;
     private SecsGemReportDefRowViewModel? _selectedReportDef;
     private SecsGemConnectionRowViewModel? _selectedConnection;
 
@@ -100,12 +100,12 @@ public sealed class SecsGemSettingsViewModel : ObservableObject, IDisposable
 
         GemDefCategories =
         [
-            new("EquipmentConstants", Loc.T("SecsGem.Settings.CatEquipmentConstant", "设备常量 ECID"), "1000-1999"),
-            new("StatusVariables", Loc.T("SecsGem.Settings.CatStatusVariable", "状态变量 SVID"), "2000-2999"),
-            new("DataVariables", Loc.T("SecsGem.Settings.CatDataVariable", "数据变量 DVID"), "3000-3999"),
-            new("Alarms", Loc.T("SecsGem.Settings.CatAlarm", "设备报警 ALID"), "4000-4999"),
-            new("CollectionEvents", Loc.T("SecsGem.Settings.CatCollectionEvent", "采集事件 CEID"), "5000-5999"),
-            new("Reports", Loc.T("SecsGem.Settings.CatReport", "数据报告 RPTID"), "6000-6999")
+            new(GemDefCategoryKeys.EquipmentConstants, Loc.T("SecsGem.Settings.CatEquipmentConstant", "设备常量 ECID"), "1000-1999"),
+            new(GemDefCategoryKeys.StatusVariables, Loc.T("SecsGem.Settings.CatStatusVariable", "状态变量 SVID"), "2000-2999"),
+            new(GemDefCategoryKeys.DataVariables, Loc.T("SecsGem.Settings.CatDataVariable", "数据变量 DVID"), "3000-3999"),
+            new(GemDefCategoryKeys.Alarms, Loc.T("SecsGem.Settings.CatAlarm", "设备报警 ALID"), "4000-4999"),
+            new(GemDefCategoryKeys.CollectionEvents, Loc.T("SecsGem.Settings.CatCollectionEvent", "采集事件 CEID"), "5000-5999"),
+            new(GemDefCategoryKeys.Reports, Loc.T("SecsGem.Settings.CatReport", "数据报告 RPTID"), "6000-6999")
         ];
         SelectedReportVariableReferences = [];
 
@@ -650,9 +650,7 @@ public sealed class SecsGemSettingsViewModel : ObservableObject, IDisposable
         // The report is selected first: its setter moves the detail pane to it.
         SelectedReportDef = ReportDefinitions.FirstOrDefault();
         // The first non-empty collection wins, in this order: EC, SV, DV, alarm, event, report.
-        // The order differs from the selector's tab order on purpose of the chain only, not its
-        // display.
-        SelectedGemDef = (object?)EquipmentConstantDefinitions.FirstOrDefault()
+        SelectedGemDef = EquipmentConstantDefinitions.FirstOrDefault()
             ?? VariableDefinitions.FirstOrDefault()
             ?? DataVariableDefinitions.FirstOrDefault()
             ?? AlarmDefinitions.FirstOrDefault()
@@ -664,12 +662,12 @@ public sealed class SecsGemSettingsViewModel : ObservableObject, IDisposable
     {
         var category = definition switch
         {
-            SecsGemEcDefRowViewModel => "EquipmentConstants",
-            SecsGemVariableDefRowViewModel => "StatusVariables",
-            SecsGemEventDefRowViewModel => "CollectionEvents",
-            SecsGemAlarmDefRowViewModel => "Alarms",
-            SecsGemDvDefRowViewModel => "DataVariables",
-            SecsGemReportDefRowViewModel => "Reports",
+            SecsGemEcDefRowViewModel => GemDefCategoryKeys.EquipmentConstants,
+            SecsGemVariableDefRowViewModel => GemDefCategoryKeys.StatusVariables,
+            SecsGemEventDefRowViewModel => GemDefCategoryKeys.CollectionEvents,
+            SecsGemAlarmDefRowViewModel => GemDefCategoryKeys.Alarms,
+            SecsGemDvDefRowViewModel => GemDefCategoryKeys.DataVariables,
+            SecsGemReportDefRowViewModel => GemDefCategoryKeys.Reports,
             _ => _selectedGemDefCategory
         };
 
@@ -695,12 +693,12 @@ public sealed class SecsGemSettingsViewModel : ObservableObject, IDisposable
     {
         object? definition = category switch
         {
-            "EquipmentConstants" => EquipmentConstantDefinitions.FirstOrDefault(),
-            "StatusVariables" => VariableDefinitions.FirstOrDefault(),
-            "CollectionEvents" => EventDefinitions.FirstOrDefault(),
-            "Alarms" => AlarmDefinitions.FirstOrDefault(),
-            "DataVariables" => DataVariableDefinitions.FirstOrDefault(),
-            "Reports" => SelectedReportDef ?? ReportDefinitions.FirstOrDefault(),
+            GemDefCategoryKeys.EquipmentConstants => EquipmentConstantDefinitions.FirstOrDefault(),
+            GemDefCategoryKeys.StatusVariables => VariableDefinitions.FirstOrDefault(),
+            GemDefCategoryKeys.CollectionEvents => EventDefinitions.FirstOrDefault(),
+            GemDefCategoryKeys.Alarms => AlarmDefinitions.FirstOrDefault(),
+            GemDefCategoryKeys.DataVariables => DataVariableDefinitions.FirstOrDefault(),
+            GemDefCategoryKeys.Reports => SelectedReportDef ?? ReportDefinitions.FirstOrDefault(),
             _ => SelectedGemDef
         };
 
@@ -800,9 +798,9 @@ public sealed class SecsGemSettingsViewModel : ObservableObject, IDisposable
             SecsGemVariableDefRowViewModel statusVariable => statusVariable.ValueSource,
             SecsGemDvDefRowViewModel dataVariable => dataVariable.ValueSource,
             SecsGemEcDefRowViewModel equipmentConstant => equipmentConstant.CurrentValueSource,
-            _ => "FixedConstant"
+            _ => SecsGemValueSources.FixedConstant
         };
-        if (valueSource == "FixedConstant")
+        if (valueSource == SecsGemValueSources.FixedConstant)
         {
             return;
         }
@@ -822,9 +820,9 @@ public sealed class SecsGemSettingsViewModel : ObservableObject, IDisposable
         var result = _variableSelectionService.Select(new VariableSelectionRequest
         {
             Title = Loc.T("SecsGem.Settings.SelectVariableTitle", "选择变量"),
-            IncludeGlobalVariables = valueSource != "FlowVariable",
+            IncludeGlobalVariables = valueSource != SecsGemValueSources.FlowVariable,
             IncludeReadOnly = true,
-            AdditionalItems = valueSource == "FlowVariable"
+            AdditionalItems = valueSource == SecsGemValueSources.FlowVariable
                 ? BuildFlowVariableItems().ToList()
                 : [],
             CurrentPaths = string.IsNullOrWhiteSpace(currentPath) ? [] : [currentPath]
@@ -961,7 +959,7 @@ public sealed class SecsGemSettingsViewModel : ObservableObject, IDisposable
                 Type = "A",
                 Units = string.Empty,
                 Value = "RuntimeVariable",
-                ValueSource = "FixedConstant"
+                ValueSource = SecsGemValueSources.FixedConstant
             };
         }
     }
