@@ -18,8 +18,8 @@ namespace Plugin.Automation.SecsGem.ViewModels;
 /// <summary>
 /// View model for the SECS/GEM debug panel. It drives the main session and the RFID sessions,
 /// mirrors their diagnostics into capped log lists, and shows the GEM runtime state. Every
-/// operation runs through ExecuteAsync, so only one runs at a time as far as the commands are
-/// concerned.
+/// connect, disconnect and send runs through ExecuteAsync, so only one runs at a time as far as
+/// the commands are concerned.
 /// </summary>
 public sealed class SecsGemDebugViewModel : ObservableObject, IDisposable
 {
@@ -1036,8 +1036,8 @@ public sealed class SecsGemDebugViewModel : ObservableObject, IDisposable
     }
 
     /// <summary>
-    /// The body text uses indentation to nest items. For the defaults this produces "L", then "
-    /// A:LP1", "  A:CARRIER-001" and "  A:10101010", which is the same shape as the S14F5 template.
+    /// The body text uses indentation to nest items. For the defaults this produces "L", then
+    /// "  A:LP1", "  A:CARRIER-001" and "  A:10101010", which is the same shape as the S14F5 template.
     /// </summary>
     private string BuildCarrierReadBody()
     {
