@@ -148,8 +148,8 @@ internal sealed class HsmsConnectionManager : IHsmsConnectionManager, IAsyncDisp
     }
 
     /// <summary>
-    /// Only drops references and resets the state; the objects are expected to be disposed already
-    /// by the disconnect path.
+    /// Disposes the session token source, then drops the references and resets the state; the
+    /// other objects are expected to be disposed already by the disconnect path.
     /// </summary>
     public void ClearSocketResourcesAfterDisconnect()
     {

@@ -14,7 +14,7 @@ internal static class HsmsSessionHelpers
     {
         // The HSMS message header is 10 bytes; the output is the direction followed by
         // space-separated uppercase hex pairs, e.g. "TX 00 01 81 0D ...".
-        Span<byte> buffer = stackalloc byte[10];
+        Span<byte> buffer = stackalloc byte[SecsHeader.Length];
         header.WriteTo(buffer);
         return $"{direction} {string.Join(' ', buffer.ToArray().Select(value => value.ToString("X2", CultureInfo.InvariantCulture)))}";
     }

@@ -14,7 +14,7 @@ internal sealed class HsmsTraceSession : IDisposable
     private readonly Func<ushort> _deviceId;
     private readonly Func<SecsMessage, CancellationToken, Task> _sendAsync;
     private readonly Action<SecsGemDiagnosticLevel, SecsGemDiagnosticDirection, string, string?> _raiseDiagnostic;
-    private readonly Func<CancellationTokenSource?> _sessionCtsFactory;
+    private readonly Func<CancellationTokenSource?> _currentSessionCts;
     private CancellationTokenSource? _traceCts;
     private Task? _traceTask;
 
@@ -24,14 +24,14 @@ internal sealed class HsmsTraceSession : IDisposable
         Func<ushort> deviceId,
         Func<SecsMessage, CancellationToken, Task> sendAsync,
         Action<SecsGemDiagnosticLevel, SecsGemDiagnosticDirection, string, string?> raiseDiagnostic,
-        Func<CancellationTokenSource?> sessionCtsFactory)
+        Func<CancellationTokenSource?> currentSessionCts)
     {
         _variableRegistry = variableRegistry;
         _nextSystemBytes = nextSystemBytes;
         _deviceId = deviceId;
         _sendAsync = sendAsync;
         _raiseDiagnostic = raiseDiagnostic;
-        _sessionCtsFactory = sessionCtsFactory;
+        _currentSessionCts = currentSessionCts;
     }
 
     /// <summary>
@@ -73,7 +73,7 @@ internal sealed class HsmsTraceSession : IDisposable
         _traceCts?.Dispose();
         // Linking to the session token stops sampling when the session ends; with no session a
         // standalone source is used.
-        _traceCts = _sessionCtsFactory() is { } sessionCts
+        _traceCts = _currentSessionCts() is { } sessionCts
             ? CancellationTokenSource.CreateLinkedTokenSource(sessionCts.Token)
             : new CancellationTokenSource();
         // CancellationToken.None so Task.Run always starts the loop; cancellation is observed
