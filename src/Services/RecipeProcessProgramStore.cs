@@ -101,8 +101,7 @@ public sealed class RecipeProcessProgramStore : IProcessProgramStore
         var recipe = await _recipeWorkbenchService.FindRecipeByNameOrKeyAsync(ppid, cancellationToken).ConfigureAwait(false);
         // Deletion is soft; false when the recipe is not found or the service reports nothing
         // deleted.
-        var deleted = recipe is not null && await _recipeWorkbenchService.SoftDeleteRecipeAsync(recipe.RecipeId, "SECS/GEM S7F17 delete", "SECS/GEM", cancellationToken).ConfigureAwait(false);
-        return deleted;
+        return recipe is not null && await _recipeWorkbenchService.SoftDeleteRecipeAsync(recipe.RecipeId, "SECS/GEM S7F17 delete", "SECS/GEM", cancellationToken).ConfigureAwait(false);
     }
 
     private async Task<RecipeVersion?> ResolveRecipeVersionAsync(RecipeEntity recipe, CancellationToken cancellationToken)

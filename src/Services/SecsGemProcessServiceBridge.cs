@@ -108,11 +108,11 @@ public sealed class SecsGemProcessServiceBridge : IDisposable
         var status = statusChanged.Status;
         lock (_sync)
         {
-            var eventKey = (statusChanged.ChamberKey, statusChanged.ExecutionId);
+            var processKey = (statusChanged.ChamberKey, statusChanged.ExecutionId);
             // A terminal status still stays in the map until its completion event removes it, so
             // it keeps counting towards the multi-active check.
-            _activeProcesses[eventKey] = new ActiveProcess(status, exactExecution.RecipeName);
-            PublishProjection(BuildStatusProjection(eventKey));
+            _activeProcesses[processKey] = new ActiveProcess(status, exactExecution.RecipeName);
+            PublishProjection(BuildStatusProjection(processKey));
         }
     }
 
@@ -165,7 +165,7 @@ public sealed class SecsGemProcessServiceBridge : IDisposable
         }
     }
 
-    private DeviceProjection? BuildStatusProjection((string ChamberKey, Guid ExecutionId) eventKey)
+    private DeviceProjection? BuildStatusProjection((string ChamberKey, Guid ExecutionId) processKey)
     {
         // Two or more entries make the state ambiguous; the last single status is cleared so
         // readers do not see one chamber's status as the equipment's.
@@ -177,7 +177,7 @@ public sealed class SecsGemProcessServiceBridge : IDisposable
 
         // Back to one run, so a later return to several runs publishes the neutral state again.
         _ambiguousProjection = false;
-        var current = _activeProcesses[eventKey];
+        var current = _activeProcesses[processKey];
         LastProcessStatus = current.Status;
         // Terminal statuses are not published here; the completion event reports Complete or
         // Aborted with the result's error text.

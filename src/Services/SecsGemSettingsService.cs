@@ -38,7 +38,7 @@ public sealed class SecsGemSettingsService : ISecsGemSettings
     /// Every value write clones the state, writes the clone atomically, then swaps it in, so a
     /// failed write leaves the in-memory values unchanged.
     /// </summary>
-    public SecsGemOptions LoadOptions() { lock(_sync) return CreatePrimaryView(Clone(_active)) with{SpoolingEnabled=_values.SpoolingEnabled??_active.SpoolingEnabled}; } public void SetSpoolingEnabled(bool enabled){lock(_sync){var v=Clone(_values);v.SpoolingEnabled=enabled;_store.WriteAtomic(_statePath,v);_values=v;}}
+    public SecsGemOptions LoadOptions() { lock(_sync) return CreatePrimaryView(Clone(_active)) with{SpoolingEnabled=_values.SpoolingEnabled??_active.SpoolingEnabled}; } public void SetSpoolingEnabled(bool enabled){lock(_sync){var values=Clone(_values);values.SpoolingEnabled=enabled;_store.WriteAtomic(_statePath,values);_values=values;}}
     public IReadOnlyList<SecsGemConnectionOptions> LoadConnectionOptions()=>Clone(_active.Connections); public SecsGemConnectionOptions LoadConnectionOptions(string connectionId)=>LoadConnectionOptions().SingleOrDefault(connection=>string.Equals(connection.ConnectionId,connectionId,StringComparison.OrdinalIgnoreCase))??throw new InvalidDataException("SECS/GEM 连接未配置："+connectionId);
     public IReadOnlyList<SecsGemEventDef> LoadEventDefinitions()=>Clone(_active.EventDefinitions); public IReadOnlyList<SecsGemAlarmDef> LoadAlarmDefinitions()=>Clone(_active.AlarmDefinitions); public IReadOnlyList<SecsGemReportDef> LoadReportDefinitions()=>Clone(_active.ReportDefinitions); public IReadOnlyList<SecsGemDataVariableDef> LoadDataVariableDefinitions()=>Clone(_active.DataVariableDefinitions); public IReadOnlyList<SecsGemBusinessEventMapping> LoadBusinessEventMappings()=>Clone(_active.BusinessEventMappings);
     /// <summary>
@@ -51,20 +51,20 @@ public sealed class SecsGemSettingsService : ISecsGemSettings
     /// The event is raised outside the lock so handlers can call back into this service without
     /// deadlocking.
     /// </summary>
-    public bool TryUpdateEquipmentConstantCurrentValue(uint ecid,string currentValue) { lock(_sync) { if(!_active.EquipmentConstantDefinitions.Any(item=>item.EcId==ecid))return false; var value=Clone(_values); value.Constants[ecid]=currentValue; _store.WriteAtomic(_statePath,value); _values=value; } EquipmentConstantValueChanged?.Invoke(ecid,currentValue); return true; }
+    public bool TryUpdateEquipmentConstantCurrentValue(uint ecid,string currentValue) { lock(_sync) { if(!_active.EquipmentConstantDefinitions.Any(item=>item.EcId==ecid))return false; var values=Clone(_values); values.Constants[ecid]=currentValue; _store.WriteAtomic(_statePath,values); _values=values; } EquipmentConstantValueChanged?.Invoke(ecid,currentValue); return true; }
     /// <summary>
     /// Only variables marked Writable accept a value; unknown or read-only SVIDs return false and
     /// nothing is written.
     /// </summary>
     public bool TryUpdateVariableValue(uint svid,string value) { lock(_sync) { if(!_active.VariableDefinitions.Any(item=>item.Svid==svid&&item.Writable))return false; var values=Clone(_values); values.Variables[svid]=value; _store.WriteAtomic(_statePath,values); _values=values; return true; } }
     /// <summary>
-    /// Exactly one Equipment-purpose connection is required, connection IDs must be unique ignoring
+    /// Exactly one EAP-purpose connection is required, connection IDs must be unique ignoring
     /// case, and every timer except LinktestInterval must be positive; a zero LinktestInterval is
     /// allowed.
     /// </summary>
     private static void Validate(SecsGemOptions options) { if(options.Connections is null||options.Connections.Count(connection=>connection.Purpose==SecsGemConnectionPurpose.Eap)!=1)throw new InvalidDataException("SECS/GEM 必须显式配置一条 EAP 连接。"); var ids=new HashSet<string>(StringComparer.OrdinalIgnoreCase); foreach(var connection in options.Connections){if(string.IsNullOrWhiteSpace(connection.ConnectionId)||!ids.Add(connection.ConnectionId)||string.IsNullOrWhiteSpace(connection.Host)||connection.Port is < 1 or > 65535||connection.MaxFrameLength<=0||connection.LinktestInterval<TimeSpan.Zero||new[]{connection.ConnectTimeout,connection.T3,connection.T5,connection.T6,connection.T7,connection.T8,connection.EstablishCommunicationsTimeout}.Any(value=>value<=TimeSpan.Zero))throw new InvalidDataException("SECS/GEM 连接配置无效："+connection.ConnectionId);} if(options.MaxSpoolMessages<=0||options.EventDefinitions is null||options.AlarmDefinitions is null||options.VariableDefinitions is null||options.ReportDefinitions is null||options.DataVariableDefinitions is null||options.EquipmentConstantDefinitions is null||options.BusinessEventMappings is null)throw new InvalidDataException("SECS/GEM 定义或容量配置缺失。"); }
     /// <summary>
-    /// Copies the single Equipment connection onto the top-level fields; Single relies on Validate
+    /// Copies the single EAP connection onto the top-level fields; Single relies on Validate
     /// having already guaranteed exactly one.
     /// </summary>
     private static SecsGemOptions CreatePrimaryView(SecsGemOptions options) { var connection=options.Connections.Single(connection=>connection.Purpose==SecsGemConnectionPurpose.Eap); return options with{IsActive=connection.IsActive,Host=connection.Host,Port=connection.Port,DeviceId=connection.DeviceId,InitialControlMode=connection.InitialControlMode,ConnectTimeout=connection.ConnectTimeout,T3=connection.T3,T5=connection.T5,T6=connection.T6,T7=connection.T7,T8=connection.T8,EstablishCommunicationsTimeout=connection.EstablishCommunicationsTimeout,AutoReconnect=connection.AutoReconnect,LinktestInterval=connection.LinktestInterval,MaxFrameLength=connection.MaxFrameLength,AutoEnable=connection.AutoEnable,AutoAddId=connection.AutoAddId}; }
