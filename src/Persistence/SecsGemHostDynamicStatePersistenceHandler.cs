@@ -33,8 +33,8 @@ public sealed class SecsGemHostDynamicStatePersistenceHandler : ISecsGemMessageH
     {
         SecsItem body=default;
         // Only S2F33, S2F35, S2F37 and S5F3 change persisted state.
-        var valueAccepted=stream==2&&function is 33 or 35 or 37||stream==5&&function==3;
-        if(!valueAccepted||(body=reply?.Body!)is null)return false;
+        var changesPersistedState=stream==2&&function is 33 or 35 or 37||stream==5&&function==3;
+        if(!changesPersistedState||(body=reply?.Body!)is null)return false;
         // Persists only when the reply is a single non-list item whose first byte is 0, the accept
         // code.
         return !body.IsList&&body.Data.Length>=1&&body.Data.Span[0]==0;

@@ -227,10 +227,10 @@ public sealed class SecsGemAlarmDefOptionViewModel : ObservableObject
     public string DisplayName => $"{AlId} - {Name}";
 }
 
-/// <summary>SVID 定义行。</summary>
+/// <summary>DVID 定义行。</summary>
 public sealed class SecsGemDvDefRowViewModel : SecsGemValueSrcRowViewModelBase
 {
-    private uint _dataSvid;
+    private uint _dvId;
 
     /// <summary>
     /// Shared fields are set through the base class so that this row and other value-source rows
@@ -238,7 +238,7 @@ public sealed class SecsGemDvDefRowViewModel : SecsGemValueSrcRowViewModelBase
     /// </summary>
     public SecsGemDvDefRowViewModel(SecsGemDataVariableDef definition)
     {
-        _dataSvid = definition.DvId;
+        _dvId = definition.DvId;
         InitializeSharedFields(
             definition.Name,
             definition.Value,
@@ -250,8 +250,8 @@ public sealed class SecsGemDvDefRowViewModel : SecsGemValueSrcRowViewModelBase
 
     public uint DvId
     {
-        get => _dataSvid;
-        set => SetProperty(ref _dataSvid, value);
+        get => _dvId;
+        set => SetProperty(ref _dvId, value);
     }
 
     /// <summary>
@@ -278,7 +278,7 @@ public sealed class SecsGemEcDefRowViewModel : ObservableObject
 {
     private uint _equipmentConstantId;
     private string _name = string.Empty;
-    private string _type = "U4";
+    private string _type = SecsGemValueTypes.U4;
     private string _units = string.Empty;
     private string _defaultValue = string.Empty;
     private string _currentValue = string.Empty;
@@ -292,7 +292,7 @@ public sealed class SecsGemEcDefRowViewModel : ObservableObject
     /// New rows start as a fixed constant until the constructor applies the saved source.
     /// </summary>
     private SecsGemValueSourceOptionViewModel _selectedCurrentValueSource =
-        SecsGemValueSourceOptionViewModel.FromValue("FixedConstant");
+        SecsGemValueSourceOptionViewModel.FromValue(SecsGemValueSources.FixedConstant);
     private string _minimumValue = string.Empty;
     private string _maximumValue = string.Empty;
 
@@ -376,7 +376,7 @@ public sealed class SecsGemEcDefRowViewModel : ObservableObject
     /// The comparison is ordinal and case-sensitive, so it only matches when the option value is
     /// exactly "FixedConstant".
     /// </summary>
-    public bool IsFixedConstant => CurrentValueSource == "FixedConstant";
+    public bool IsFixedConstant => CurrentValueSource == SecsGemValueSources.FixedConstant;
 
     public bool IsVariableSource => !IsFixedConstant;
 

@@ -26,8 +26,8 @@ public partial class SecsGemGemDefinitionView : ThemedUserControl
         // 类目节点点击 → 同步类目选中态
         if (e.NewValue is GemDefCategoryViewModel category)
         {
-            // A category click updates only the category selection; SelectedGemDef keeps its
-            // earlier value.
+            // A category click sets the category; when it changes, the setter also selects that
+            // category's default definition.
             vm.SelectedGemDefCategory = category.Key;
             return;
         }
